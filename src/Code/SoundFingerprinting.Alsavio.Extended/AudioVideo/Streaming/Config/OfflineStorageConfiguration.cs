@@ -1,0 +1,8 @@
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Config;
+
+public class OfflineStorageConfiguration
+{
+    public string Path { get; set; }
+
+    public uint FileCountQuota { get; set; }
+}

@@ -1,0 +1,21 @@
+using ProtoBuf;
+using SoundFingerprinting.Data;
+
+namespace SoundFingerprinting.Alsavio.Payloads
+{
+    [ProtoContract(SkipConstructor = true)]   
+    public sealed class InsertPayload
+    {
+        public InsertPayload(TrackInfo trackInfo, Hashes hashedHashes)
+        {
+            Track = trackInfo;
+            Hashes = hashedHashes;
+        }
+
+        [ProtoMember(1)]
+        public TrackInfo Track { get; }
+
+        [ProtoMember(2)]
+        public Hashes Hashes { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace SoundFingerprinting.Alsavio.Protocol.Security
+{
+    internal interface IHMAC
+    {
+        byte[] ComputeHash(byte[] key, IEnumerable<object> data);
+    }
+}

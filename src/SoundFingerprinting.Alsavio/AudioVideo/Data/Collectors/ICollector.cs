@@ -1,0 +1,9 @@
+namespace SoundFingerprinting.Alsavio.AudioVideo.Data.Collectors
+{
+    public interface ICollector
+    {
+        int TrackIndex { get; }
+
+        void Clear();
+    }
+}

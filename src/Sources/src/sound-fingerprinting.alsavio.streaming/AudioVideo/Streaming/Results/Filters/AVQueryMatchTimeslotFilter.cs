@@ -1,0 +1,37 @@
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
+{
+    using System;
+    using System.Collections.Generic;
+
+    using Microsoft.Extensions.Logging;
+
+    using SoundFingerprinting.Query;
+
+    public class AVQueryMatchTimeslotFilter : OneMatchPerTimeslotSelectionFilter<AVQueryMatch>
+    {
+        public AVQueryMatchTimeslotFilter(IEnumerable<Func<AVQueryMatch, string>> grouping, ILoggerFactory loggerFactory) : base(
+            new EntryPropertiesResolver<AVQueryMatch>(
+                grouping: grouping,
+                timeslotResolver: avQueryMatch => avQueryMatch.MatchedAt,
+                coverageResolver: avQueryMatch => avQueryMatch.Audio?.Coverage.TrackDiscreteCoverageLength ?? avQueryMatch.Video?.Coverage.TrackDiscreteCoverageLength ?? .0,
+                summedCoverageResolver: SummedAVQueryMatchCoverage), loggerFactory)
+        {
+        }
+
+        private static double SummedAVQueryMatchCoverage(AVQueryMatch avQueryMatch)
+        {
+            var (v, a) = avQueryMatch;
+            return CoverageWithPermittedGapsLength(v?.Coverage) + CoverageWithPermittedGapsLength(a?.Coverage);
+        }
+
+        private static double CoverageWithPermittedGapsLength(LCS.Coverage coverage)
+        {
+            if (coverage == null)
+            {
+                return .0;
+            }
+
+            return coverage.TrackCoverageWithPermittedGapsLength;
+        }
+    }
+}

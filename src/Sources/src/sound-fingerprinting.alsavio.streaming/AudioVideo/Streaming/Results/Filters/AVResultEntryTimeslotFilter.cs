@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Extensions.Logging;
+
+using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
+using SoundFingerprinting.Query;
+
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
+{
+    public class AVResultEntryTimeslotFilter : OneMatchPerTimeslotSelectionFilter<AVResultEntry>
+    {
+        public AVResultEntryTimeslotFilter(IEnumerable<Func<AVResultEntry, string>> grouping, ILoggerFactory loggerFactory) : base(
+            new EntryPropertiesResolver<AVResultEntry>(
+                grouping: grouping,
+                timeslotResolver: avResultEntry => avResultEntry.MatchedAt,
+                coverageResolver: avResultEntry => avResultEntry.Audio?.Coverage?.TrackDiscreteCoverageLength ?? avResultEntry.Video?.Coverage?.TrackDiscreteCoverageLength ?? .0,
+                summedCoverageResolver: SummedAVResultEntryCoverage), loggerFactory)
+        {
+        }
+
+        private static double SummedAVResultEntryCoverage(AVResultEntry avResultEntry)
+        {
+            var (a, v) = avResultEntry;
+            return (a?.TrackCoverageWithPermittedGapsLength ?? .0) + (v?.TrackCoverageWithPermittedGapsLength ?? .0);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
+
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
+{
+    public class NoTimeslotSelectionFilter<T> : ITimeslotSelectionFilter<T>
+    {
+        public IEnumerable<T> Filter(IEnumerable<T> avQueryMatches)
+        {
+            return avQueryMatches;
+        }
+    }
+}

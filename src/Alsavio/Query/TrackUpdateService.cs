@@ -53,7 +53,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                     return;
                 }
 
-                var replacementTrackApi = replacementTrack.ToTrackInfo();
+                var replacementTrackApi = CoreToApi.ToTrackInfo(replacementTrack);
 
                 var queryMatches = new AVQueryMatches(Enumerable.Empty<AVQueryMatch>(), 0, Enumerable.Empty<Facet>(), new Cursor(string.Empty));
                 int queryMatchesTotalCount = 0;
@@ -145,7 +145,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                 var splitQueryMatches = new List<SoundFingerprinting.Query.AVQueryMatch>();
                 foreach (var queryMatch in matches.Results)
                 {
-                    var splits = queryMatch.ToAvQueryMatch()
+                    var splits = ApiToCore.ToAvQueryMatch(queryMatch)
                         .Split(timest.Keys.ToArray(), timest.Values.ToArray(), 0.4)
                         .ToList();
                     splitQueryMatches.AddRange(splits);

@@ -9,9 +9,9 @@ namespace SoundFingerprinting.Alsavio.Duplicates
     /// </summary>
     public class ServerMatchResolver : IAVMatchResolver
     {
-        private readonly IRepeatingContentSearcher repeatingContentSearcher;
+        private readonly IStreamingContentHashesResolver repeatingContentSearcher;
 
-        public ServerMatchResolver(IRepeatingContentSearcher repeatingContentSearcher)
+        public ServerMatchResolver(IStreamingContentHashesResolver repeatingContentSearcher)
         {
             this.repeatingContentSearcher = repeatingContentSearcher;
         }

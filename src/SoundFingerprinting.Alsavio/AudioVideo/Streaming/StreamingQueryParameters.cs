@@ -23,7 +23,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
         
         public override string ToString()
         {
-            return $"{nameof(QueryParameters)}[{nameof(StreamId)}: {StreamId}, {nameof(CaptureTime)}: {CaptureTime}, {nameof(Path)}: {Path}]{nameof(MediaType)}: {MediaType}]";
+            return $"{nameof(StreamingQueryParameters)}[{nameof(StreamId)}: {StreamId}, {nameof(CaptureTime)}: {CaptureTime}, {nameof(Path)}: {Path}]{nameof(MediaType)}: {MediaType}]";
         }
     }
 }

@@ -19,6 +19,7 @@ using SoundFingerprinting.Query;
 
 namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Station
 {
+    using SoundFingerprinting.Alsavio.AudioVideo.Data;
     using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Offline.Storage;
 
     internal class AVStationQueryService: IAVStationQueryService, IDisposable
@@ -51,7 +52,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Station
             this.resultFilter = resultFilter;
             this.callback = callback;
 
-            IMediaService mediaService = new FFmpegAudioService(loggerFactory);
+            IMediaService mediaService = new FFmpegDataService(loggerFactory);
             this.channelRealtimeCollection = new ChannelRealtimeCollection<StreamingFile>(channelMaxCapacity, loggerFactory);
             this.queryCommandBuilder = new QueryCommandBuilder(loggerFactory);
             this.queryLoopAwaiter = GetRealtimeQueryLoopAwaiter(modelService, mediaService, fileFingerprintedCallback, streamingConfig, cancellationToken);

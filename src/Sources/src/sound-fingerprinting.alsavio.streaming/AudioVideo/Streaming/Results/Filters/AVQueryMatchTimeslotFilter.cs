@@ -11,10 +11,10 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
     {
         public AVQueryMatchTimeslotFilter(IEnumerable<Func<AVQueryMatch, string>> grouping, ILoggerFactory loggerFactory) : base(
             new EntryPropertiesResolver<AVQueryMatch>(
-                grouping: grouping,
-                timeslotResolver: avQueryMatch => avQueryMatch.MatchedAt,
-                coverageResolver: avQueryMatch => avQueryMatch.Audio?.Coverage.TrackDiscreteCoverageLength ?? avQueryMatch.Video?.Coverage.TrackDiscreteCoverageLength ?? .0,
-                summedCoverageResolver: SummedAVQueryMatchCoverage), loggerFactory)
+                Grouping: grouping,
+                MatchedAt: avQueryMatch => avQueryMatch.MatchedAt,
+                TrackDiscreteCoverage: avQueryMatch => avQueryMatch.Audio?.Coverage.TrackDiscreteCoverageLength ?? avQueryMatch.Video?.Coverage.TrackDiscreteCoverageLength ?? .0,
+                ScoreSelector: SummedAVQueryMatchCoverage), loggerFactory)
         {
         }
 

@@ -11,10 +11,10 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
     {
         public AVResultEntryTimeslotFilter(IEnumerable<Func<AVResultEntry, string>> grouping, ILoggerFactory loggerFactory) : base(
             new EntryPropertiesResolver<AVResultEntry>(
-                grouping: grouping,
-                timeslotResolver: avResultEntry => avResultEntry.MatchedAt,
-                coverageResolver: avResultEntry => avResultEntry.Audio?.Coverage?.TrackDiscreteCoverageLength ?? avResultEntry.Video?.Coverage?.TrackDiscreteCoverageLength ?? .0,
-                summedCoverageResolver: SummedAVResultEntryCoverage), loggerFactory)
+                Grouping: grouping,
+                MatchedAt: avResultEntry => avResultEntry.MatchedAt,
+                TrackDiscreteCoverage: avResultEntry => avResultEntry.Audio?.Coverage?.TrackDiscreteCoverageLength ?? avResultEntry.Video?.Coverage?.TrackDiscreteCoverageLength ?? .0,
+                ScoreSelector: SummedAVResultEntryCoverage), loggerFactory)
         {
         }
 

@@ -11,10 +11,10 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
     {
         public AutoTaggedAdsTimeslotSelectionStrategy(ILoggerFactory loggerFactory) : base(
             new EntryPropertiesResolver<AVResultEntry>(
-                grouping: Enumerable.Empty<Func<AVResultEntry, string>>(),
-                timeslotResolver: avResultEntry => avResultEntry.MatchedAt,
-                coverageResolver: avResultEntry => avResultEntry.Audio?.Coverage?.TrackDiscreteCoverageLength ?? avResultEntry.Video?.Coverage?.TrackDiscreteCoverageLength ?? .0,
-                summedCoverageResolver: SummedAVResultEntryCoverage), loggerFactory)
+                Grouping: Enumerable.Empty<Func<AVResultEntry, string>>(),
+                MatchedAt: avResultEntry => avResultEntry.MatchedAt,
+                TrackDiscreteCoverage: avResultEntry => avResultEntry.Audio?.Coverage?.TrackDiscreteCoverageLength ?? avResultEntry.Video?.Coverage?.TrackDiscreteCoverageLength ?? .0,
+                ScoreSelector: SummedAVResultEntryCoverage), loggerFactory)
         {
         }
 

@@ -1,0 +1,11 @@
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Offline.Storage.Persistent
+{
+    using System;
+
+    internal interface IFileNamingStrategy
+    {
+        string Glob { get; }
+
+        string GetFileName(DateTime captureTime);
+    }
+}

@@ -1,0 +1,8 @@
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters.StructuralSimilarity;
+
+using Configuration.Frames;
+
+public interface IFrameComparatorFactory
+{
+    IFrameComparator Create(StructuralSimilarityFilterConfiguration config);
+}

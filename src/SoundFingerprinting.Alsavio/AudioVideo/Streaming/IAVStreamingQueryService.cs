@@ -1,0 +1,12 @@
+using System;
+using System.Threading.Tasks;
+
+namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
+{
+    public interface IAVStreamingQueryService
+    {
+        void Query(string path, string streamId, DateTime captureTime, Data.MediaType mediaType);
+
+        Task StopService();
+    }
+}

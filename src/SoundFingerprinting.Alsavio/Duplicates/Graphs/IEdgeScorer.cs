@@ -1,0 +1,7 @@
+namespace SoundFingerprinting.Alsavio.Duplicates.Graphs
+{
+    public interface IEdgeScorer
+    {
+        double GetEdgeScore(double length);
+    }
+}

@@ -5,7 +5,7 @@ namespace SoundFingerprinting.Alsavio.Protocol
 
     using ProtoBuf;
 
-    [ProtoContract]
+    [ProtoContract(SkipConstructor = true)]
     public class DateTimeOffsetSurrogate
     {
         private DateTimeOffsetSurrogate(string dateTimeString)

@@ -56,6 +56,8 @@ namespace SoundFingerprinting.Alsavio
             disposed = true;
         }
 
+        public void Close() => Dispose();
+
         private void ThrowIfDisposed()
         {
             if (disposed)

@@ -14,7 +14,7 @@ namespace SoundFingerprinting.Alsavio.Protocol.Security
 
                     return new[] { insertPayload.Track.Id };
 
-                case RegisterQueryMatchesPayload queryMatchesPayload:
+                case InsertQueryMatchesPayload queryMatchesPayload:
 
                     return new[] { queryMatchesPayload };
 

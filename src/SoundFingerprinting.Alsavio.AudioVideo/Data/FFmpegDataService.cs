@@ -19,7 +19,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
     using SoundFingerprinting.Alsavio.FFmpeg.Video;
     using SoundFingerprinting.Media;
 
-    internal class FFmpegDataService : IAVDataService
+    public class FFmpegDataService : IAVDataService
     {
         private readonly ILoggerFactory loggerFactory;
         private readonly ILogger<FFmpegDataService> logger;
@@ -123,7 +123,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
                 videoAdditionalFilters = factory.CreateAdditionalVideoFilters(videoCropDetectors, videoInputFormats, avTrackReadConfiguration.VideoConfig.AdditionalFilters);
                 videoCroppers = factory.CreateVideoCroppers(videoAdditionalFilters, avTrackReadConfiguration.VideoConfig);
                 videoConverters = factory.CreateVideoConverters(videoCroppers, videoFormat);
-                videoCollectors = factory.CreateVideoCollectors(videoConverters, videoFrameTrackers, collectFrames: true);
+                videoCollectors = factory.CreateVideoCollectors(videoConverters, videoFrameTrackers, collectFrameImage: true);
                 bool end = false;
 
                 for (int i = 0; i < count && !end; i++)

@@ -51,10 +51,10 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
                 videoFpsFilters = factory.CreateVideoFpsFilters(demuxer.VideoDecoders, FrameRate);
                 var frameTrackers = factory.CreateFrameTimestampTrackers(videoFpsFilters, FrameRate);
                 videoBlackFrameDetectors = factory.CreateVideoBlackFrameDetectors(frameTrackers, videoInputFormats, edgeSearchConfig.BlackFramesFilterConfiguration);
-                var blackFramesVideoFramesCollector = new VideoFramesCollector(frameTrackers.First(), loggerFactory, collectFrames: false);
+                var blackFramesVideoFramesCollector = new VideoFramesCollector(frameTrackers.First(), loggerFactory, collectFrameImage: false);
                 var blackFrameFilters = factory.CreateVideoBlackFrameFilters(videoBlackFrameDetectors, edgeSearchConfig.BlackFramesFilterConfiguration, blackFramesVideoFramesCollector);
                 sceneDetectors = factory.CreateSceneChangeFilters(blackFrameFilters, videoInputFormats, edgeSearchConfig.SceneChangeThreshold);
-                var sceneChangeCollector = factory.CreateVideoCollectors(sceneDetectors, frameTrackers, collectFrames: false).FirstOrDefault();
+                var sceneChangeCollector = factory.CreateVideoCollectors(sceneDetectors, frameTrackers, collectFrameImage: false).FirstOrDefault();
                 demuxer.Demux(double.MaxValue);
                 return new RetrievedFrames(blackFramesVideoFramesCollector.Collected, sceneChangeCollector?.Collected ?? Enumerable.Empty<SoundFingerprinting.Data.Frame>(), FrameRate);
             }

@@ -8,6 +8,8 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
     using global::FFmpeg.AutoGen.Abstractions;
 
+    using Microsoft.Extensions.Logging;
+
     using SoundFingerprinting.Alsavio.FFmpeg.Common;
 
     public sealed unsafe class Encoder : IDisposable
@@ -31,6 +33,45 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
         private readonly int sampleRate;
 
         private readonly bool closeStream;
+
+        public Encoder(Stream stream, int sampleRate, ILoggerFactory loggerFactory, bool closeStream = false)
+        {
+            FFmpegLibrary.Load(loggerFactory);
+            this.stream = stream;
+            this.sampleRate = sampleRate;
+            this.closeStream = closeStream;
+            var codec = ffmpeg.avcodec_find_encoder(CodecId);
+            if (codec == null)
+            {
+                throw new FFmpegException("MP3 encoder not found.");
+            }
+
+            allowedSampleRates = new HashSet<int>();
+            for (var rate = codec->supported_samplerates; rate != null && *rate != 0; rate++)
+            {
+                allowedSampleRates.Add(*rate);
+            }
+
+            var codecSampleRate = sampleRate == 5512 ? 11025 : sampleRate;
+            if (!allowedSampleRates.Contains(codecSampleRate))
+            {
+                throw new FFmpegException($"Sample rate {sampleRate} is not supported by the MP3 encoder.");
+            }
+
+            context = ffmpeg.avcodec_alloc_context3(codec);
+            context->bit_rate = BitRate;
+            context->sample_fmt = SampleFormat;
+            context->sample_rate = codecSampleRate;
+            ffmpeg.av_channel_layout_from_mask(&context->ch_layout, ffmpeg.AV_CH_LAYOUT_MONO).ThrowExceptionIfError();
+            ffmpeg.avcodec_open2(context, codec, null).ThrowExceptionIfError();
+
+            frame = ffmpeg.av_frame_alloc();
+            frame->nb_samples = context->frame_size;
+            frame->format = (int)SampleFormat;
+            frame->sample_rate = codecSampleRate;
+            ffmpeg.av_channel_layout_copy(&frame->ch_layout, &context->ch_layout).ThrowExceptionIfError();
+            packet = ffmpeg.av_packet_alloc();
+        }
 
         public void Encode(float[] source)
         {

@@ -16,7 +16,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
     /// <summary>
     ///  Factory to create video processing components.
     /// </summary>
-    internal class VideoComponentsFactory
+    internal unsafe class VideoComponentsFactory
     {
         private readonly ILoggerFactory loggerFactory;
 

@@ -83,7 +83,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
             }
         }
 
-        public void Query(string path, string streamId, DateTime captureTime, Data.MediaType mediaType)
+        public void Query(string path, string streamId, DateTime captureTime, SoundFingerprinting.Data.MediaType mediaType)
         {
             IAVStationQueryService stream = GetOrAddStream(streamId);
             var file = new StreamingFile(path, captureTime, streamId, mediaType);

@@ -5,7 +5,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
 {
     public interface IAVStreamingQueryService
     {
-        void Query(string path, string streamId, DateTime captureTime, Data.MediaType mediaType);
+        void Query(string path, string streamId, DateTime captureTime, SoundFingerprinting.Data.MediaType mediaType);
 
         Task StopService();
     }

@@ -6,13 +6,13 @@ using System.Linq;
 
 using Configuration;
 using Configuration.Frames;
-using Data;
+using SoundFingerprinting.Data;
 using Alsavio.AudioVideo.Streaming.Results.Filters.StructuralSimilarity;
 using Image;
 using LCS;
 using Microsoft.Extensions.Logging;
 using OriginalPoints;
-using Query;
+using SoundFingerprinting.Query;
 
 /// <summary>
 ///  Structural similarity filter.

@@ -1,0 +1,9 @@
+namespace SoundFingerprinting.Alsavio.Protocol
+{
+    using System.IO;
+
+    internal interface IReplyHeaderParser
+    {
+        ReplyHeader Parse(Stream stream);
+    }
+}

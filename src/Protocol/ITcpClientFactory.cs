@@ -1,0 +1,9 @@
+using System.Net.Sockets;
+
+namespace SoundFingerprinting.Alsavio.Protocol
+{
+    internal interface ITcpClientFactory
+    {
+        TcpClient GetTcpClient(string hostname, int port);
+    }
+}

@@ -1,0 +1,7 @@
+namespace SoundFingerprinting.Alsavio.FFmpeg.Common
+{
+    internal interface IFrameTimestampTracker
+    {
+        float GetStartsAt(long pts);
+    }
+}

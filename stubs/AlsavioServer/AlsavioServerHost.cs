@@ -155,7 +155,7 @@ namespace AlsavioServer
                 return false;
             }
 
-            var expected = new HMAC().ComputeHash(Convert.FromBase64String(this.credentials.ApiKey), new RequestDataSelector().Select(request));
+            var expected = new SoundFingerprinting.Alsavio.Protocol.Security.HMAC().ComputeHash(Convert.FromBase64String(this.credentials.ApiKey), new RequestDataSelector().Select(request));
             return CryptographicOperations.FixedTimeEquals(expected, request.Signature.Digest);
         }
 

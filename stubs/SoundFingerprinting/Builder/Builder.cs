@@ -222,6 +222,7 @@ namespace SoundFingerprinting.Builder
 
                         var wait = this.configuration.ErrorBackoffPolicy.RemainingDelay + this.configuration.DelayStrategy.NextDelay();
                         await Task.WhenAny(next, Task.Delay(wait, cancellationToken));
+                        cancellationToken.ThrowIfCancellationRequested();
                         continue;
                     }
 
@@ -255,7 +256,7 @@ namespace SoundFingerprinting.Builder
             catch (Exception e) when (e is not OperationCanceledException)
             {
                 this.logger.LogError(e, "Could not fingerprint {File}", file);
-                this.configuration.ErrorCallback(e, AVHashes.Empty);
+                this.SafeInvoke(() => this.configuration.ErrorCallback(e, AVHashes.Empty));
                 return 0;
             }
 
@@ -297,7 +298,7 @@ namespace SoundFingerprinting.Builder
             {
                 this.logger.LogWarning(e, "Query of {Hashes} failed, keeping the fingerprints offline", hashes);
                 this.configuration.ErrorBackoffPolicy.Failure();
-                this.configuration.ErrorCallback(e, hashes);
+                this.SafeInvoke(() => this.configuration.ErrorCallback(e, hashes));
                 return false;
             }
 
@@ -306,14 +307,26 @@ namespace SoundFingerprinting.Builder
             {
                 var audio = entries.Where(e => e.Audio != null).Select(e => e.Audio).ToList();
                 var video = entries.Where(e => e.Video != null).Select(e => e.Video).ToList();
-                this.configuration.SuccessCallback(new AVQueryResult(
+                this.SafeInvoke(() => this.configuration.SuccessCallback(new AVQueryResult(
                     audio.Any() ? new QueryResult(audio, result.Audio.QueryHashes, result.Audio.Stats) : null,
                     video.Any() ? new QueryResult(video, result.Video.QueryHashes, result.Video.Stats) : null,
                     hashes,
-                    result.QueryCommandStats));
+                    result.QueryCommandStats)));
             }
 
             return true;
+        }
+
+        private void SafeInvoke(Action callback)
+        {
+            try
+            {
+                callback();
+            }
+            catch (Exception e)
+            {
+                this.logger.LogError(e, "Real-time query callback failed");
+            }
         }
 
         private static bool CanContinue(AVResultEntry entry) =>

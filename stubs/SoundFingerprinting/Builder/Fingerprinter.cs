@@ -11,8 +11,8 @@ namespace SoundFingerprinting.Builder
 
     /// <summary>
     ///  Audio: spectrum frames of ~0.37 s (power of two samples, Hann window) every 1/8 s of samples (hop = SampleRate / 8), 33 log-spaced
-    ///  band energies (300-2500 Hz). A fingerprint starts at every frame n and reads frames n..n+4; its 16 hash bins hold 16 bits each of
-    ///  "band b louder than band b+1" and "band slope grew since the previous frame". Since fingerprints sit on a fixed 1/8 s grid,
+    ///  band energies (300-2500 Hz). A fingerprint starts at every frame n and reads frames n..n+4; its 16 hash bins hold the even or odd bits of
+    ///  "band b louder than band b+1" and "band slope grew since the previous frame" of frames n+1..n+4. Since fingerprints sit on a fixed 1/8 s grid,
     ///  a clip that starts on a multiple of 1/8 s yields exactly the hashes of that part. Silent windows give no fingerprint.
     ///  Video: one fingerprint per frame, the frame resized to HashingConfig Width x Height grey bytes (kept as original point);
     ///  16 hash bins, each of 16 brightness comparisons of neighbouring cells spread over a 16x9 grid. Flat frames give no fingerprint.
@@ -81,10 +81,10 @@ namespace SoundFingerprinting.Builder
                         growth |= ((cur[b] - cur[b + 1]) - (prev[b] - prev[b + 1]) > 0 ? 1u : 0u) << b;
                     }
 
-                    bins[t * 4] = (int)(slope & 0xFFFF);
-                    bins[(t * 4) + 1] = (int)(slope >> 16);
-                    bins[(t * 4) + 2] = (int)(growth & 0xFFFF);
-                    bins[(t * 4) + 3] = (int)(growth >> 16);
+                    bins[t * 4] = Interleaved(slope, 0);
+                    bins[(t * 4) + 1] = Interleaved(slope, 1);
+                    bins[(t * 4) + 2] = Interleaved(growth, 0);
+                    bins[(t * 4) + 3] = Interleaved(growth, 1);
                 }
 
                 fingerprints.Add(new HashedFingerprint(bins, (uint)f, (float)((double)f * hop / rate)));
@@ -140,6 +140,8 @@ namespace SoundFingerprinting.Builder
 
             return new Hashes(fingerprints, frames.Duration, MediaType.Video, relativeTo, new[] { frames.Origin });
         }
+
+        private static int Interleaved(uint word, int first) => Enumerable.Range(0, 16).Sum(i => (int)((word >> ((2 * i) + first)) & 1) << i);
 
         private static float[] Resize(Frame frame, int width, int height)
         {

@@ -35,7 +35,7 @@ namespace SoundFingerprinting.Configuration.Frames
     {
         public SsimImplementation Implementation { get; set; } = SsimImplementation.NoOp;
 
-        public int DifferenceThreshold { get; set; } = 64;
+        public int DifferenceThreshold { get; set; } = 128;
 
         public int AreaThreshold { get; set; } = 20;
 

@@ -97,14 +97,14 @@ namespace SoundFingerprinting.Alsavio.Tests
             var config = new DefaultAVQueryConfiguration();
             config.Video.StructuralSimilarityFilterConfiguration.Implementation = implementation;
             var entry = Assert.Single((await QueryCommandBuilder.Instance.BuildQueryCommand().From(original).WithQueryConfig(config).UsingServices(modelService).Query()).ResultEntries);
-            var halfPatched = new Hashes(original.Video.Take(15).Concat(patched.Video.Skip(15)), 1, MediaType.Video, T0, new[] { "clip" });
+            var halfPatched = new Hashes(original.Video.Take(5).Concat(patched.Video.Skip(5)), 1 / 3d, MediaType.Video, T0, new[] { "clip" });
 
             var filter = new DefaultAVResultFilter(modelService, config, NullLoggerFactory.Instance);
 
             Assert.Same(entry.Video, filter.Filter(entry, original).Video);
             Assert.Equal(implementation == SsimImplementation.NoOp, filter.Filter(entry, patched) != null);
             double matchedSeconds = filter.Filter(entry, new AVHashes(null, halfPatched)).Video.Coverage.QueryDiscreteCoverageLength;
-            Assert.Equal(implementation == SsimImplementation.NoOp ? 1 : 0.5, matchedSeconds, 3);
+            Assert.Equal((implementation == SsimImplementation.NoOp ? 10 : 5) / 30d, matchedSeconds, 3);
         }
 
         [Fact]
@@ -131,11 +131,11 @@ namespace SoundFingerprinting.Alsavio.Tests
             return new AVResultEntry(new ResultEntry(new TrackData(trackId, "Brand", "Ad", seconds, null), seconds, matchedAt, coverage), null);
         }
 
-        /// <summary>One second of 128x72 frames of dark and bright 8x8 blocks (fixed seed), with a dark or a bright 24x24 patch.</summary>
+        /// <summary>A third of a second of 128x72 frames of dark and bright 8x8 blocks (fixed seed), with a dark or a bright 24x24 patch.</summary>
         private static Frames Frames(bool brightPatch)
         {
             var random = new Random(7);
-            var frames = Enumerable.Range(0, 30).Select(i =>
+            var frames = Enumerable.Range(0, 10).Select(i =>
             {
                 var blocks = Enumerable.Range(0, 16 * 9).Select(b => b / 16 is >= 3 and <= 5 && b % 16 is >= 5 and <= 7 ? brightPatch : random.Next(2) == 0).ToArray();
                 var image = Enumerable.Range(0, 128 * 72).Select(p => blocks[(p / 128 / 8 * 16) + (p % 128 / 8)] ? 245f / 255 : 10f / 255).ToArray();

@@ -31,7 +31,7 @@ namespace SoundFingerprinting.Alsavio.Duplicates.Graphs
             // stitch only matches that follow each other in the query without overlapping
             if (right.QueryMatch.QueryMatchStartsAt >= left.QueryMatch.QueryMatchEndsAt)
             {
-                stitchWeight = -100;
+                stitchWeight = 0.1;
                 return true;
             }
 

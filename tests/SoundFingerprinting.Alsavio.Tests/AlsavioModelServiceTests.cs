@@ -133,7 +133,7 @@ namespace SoundFingerprinting.Alsavio.Tests
             return new Api.AVQueryMatch(id, track, new Api.QueryMatch(id, coverage, DateTime.UtcNow), null, "stream", ReviewStatus.None, DateTime.UtcNow);
         }
 
-        private static MatchesQueryParams Params(string trackId, int limit, string cursor) =>
+        internal static MatchesQueryParams Params(string trackId, int limit, string cursor) =>
             new MatchesQueryParams(string.Empty, DateTime.MinValue, DateTime.MaxValue, FromToQueryType.PointQuery, string.Empty, limit, new[] { $"trackId:{trackId}" }, new Api.Cursor(cursor));
 
         private static Hashes RandomHashes(MediaType mediaType, int count, int seed)

@@ -63,8 +63,7 @@ namespace SoundFingerprinting.Alsavio.Tests
             }
         }
 
-        private static MatchesQueryParams Params(string trackId) =>
-            new MatchesQueryParams(string.Empty, DateTime.MinValue, DateTime.MaxValue, FromToQueryType.PointQuery, string.Empty, 1000, new[] { $"trackId:{trackId}" }, new Api.Cursor(string.Empty));
+        private static MatchesQueryParams Params(string trackId) => AlsavioModelServiceTests.Params(trackId, 1000, string.Empty);
 
         private sealed class ModelServiceFactory : IModelServiceFactory
         {

@@ -102,7 +102,12 @@ namespace SoundFingerprinting.Alsavio
         public void RegisterMatches(IEnumerable<SoundFingerprinting.Query.AVQueryMatch> queryMatches, IDictionary<string, string> meta) =>
             this.RegisterMatches(queryMatches.Select(m => CoreToApi.ToAvQueryMatch(m, m.Track, DateTime.UtcNow)), meta);
 
-        public AVQueryMatches GetMatches(MatchesQueryParams queryParams) => this.RequestReply<GetMatchesPayload, AVQueryMatches>(new GetMatchesPayload(queryParams), OperationCode.GetMatches) ?? AVQueryMatches.Empty;
+        public AVQueryMatches GetMatches(MatchesQueryParams queryParams)
+        {
+            // protobuf-net writes nothing for an empty list, so an empty page arrives without results, facets or cursor
+            var reply = this.RequestReply<GetMatchesPayload, AVQueryMatches>(new GetMatchesPayload(queryParams), OperationCode.GetMatches) ?? AVQueryMatches.Empty;
+            return new AVQueryMatches(reply.Results ?? Enumerable.Empty<AVQueryMatch>(), reply.TotalCount, reply.Facets ?? Enumerable.Empty<Facet>(), reply.Cursor ?? new Cursor(string.Empty));
+        }
 
         public int DeleteMatches(DeleteMatchesQueryParams queryParams) => this.RequestReply<DeleteMatchesPayload, int>(new DeleteMatchesPayload(queryParams), OperationCode.DeleteMatches);
 

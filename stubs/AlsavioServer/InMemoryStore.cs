@@ -20,8 +20,6 @@ namespace AlsavioServer
 
     internal sealed class InMemoryStore
     {
-        private const string TrackIdFilter = "trackId:";
-
         private readonly Dictionary<string, StoredTrack> tracks = new Dictionary<string, StoredTrack>();
         private readonly SortedDictionary<string, AVQueryMatch> matches = new SortedDictionary<string, AVQueryMatch>(StringComparer.Ordinal);
         private uint nextReference;
@@ -147,7 +145,7 @@ namespace AlsavioServer
         private AVQueryMatches GetMatches(GetMatchesPayload payload)
         {
             var query = payload.QueryParams;
-            var filtered = this.Filter(query.Filters).ToList();
+            var filtered = this.Filter(query.Filters).Where(m => string.IsNullOrEmpty(query.StreamId) || m.StreamId == query.StreamId).Where(m => Within(m, query)).ToList();
             var after = query.Cursor?.Next ?? string.Empty;
             var page = filtered.Where(m => string.CompareOrdinal(m.Id, after) > 0).Take(query.Limit).ToList();
             var last = page.Count > 0 && page[^1] != filtered[^1] ? page[^1].Id : string.Empty;
@@ -163,8 +161,22 @@ namespace AlsavioServer
 
         private IEnumerable<AVQueryMatch> Filter(string[] filters)
         {
-            var trackIds = (filters ?? Array.Empty<string>()).Where(f => f.StartsWith(TrackIdFilter, StringComparison.Ordinal)).Select(f => f.Substring(TrackIdFilter.Length)).ToList();
-            return this.matches.Values.Where(m => trackIds.All(id => m.Track?.Id == id));
+            // "trackId:<id>" and "streamId:<id>" are understood; any other filter is refused, so that a delete never removes more than it names
+            var parsed = (filters ?? Array.Empty<string>()).Select(f => f.Split(':', 2)).ToList();
+            var unknown = parsed.FirstOrDefault(f => f.Length != 2 || (f[0] != "trackId" && f[0] != "streamId"));
+            if (unknown != null)
+            {
+                throw new ArgumentException($"unknown filter '{string.Join(':', unknown)}'");
+            }
+
+            return this.matches.Values.Where(m => parsed.All(f => (f[0] == "trackId" ? m.Track?.Id : m.StreamId) == f[1]));
+        }
+
+        private static bool Within(AVQueryMatch match, MatchesQueryParams query)
+        {
+            // a point query keeps the matches that happened within [From, To], a range query those whose matched stretch of the stream overlaps it
+            double length = query.FromToQueryType == FromToQueryType.RangeQuery ? new[] { match.Audio, match.Video }.Max(m => m?.Coverage.QueryCoverageLength ?? 0) : 0;
+            return match.MatchedAt <= query.To && match.MatchedAt.AddSeconds(length) >= query.From;
         }
 
         private IEnumerable<StoredFingerprint> Stored(MediaType mediaType, IDictionary<string, string> yes, IDictionary<string, string> no)

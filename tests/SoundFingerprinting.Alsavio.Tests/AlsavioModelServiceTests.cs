@@ -107,7 +107,8 @@ namespace SoundFingerprinting.Alsavio.Tests
             using var modelService = fixture.CreateModelService();
             var matched = new Api.TrackInfo("t1", "Title", "Artist", null, MediaType.Audio, 30, 0, DateTime.UtcNow, DateTime.UtcNow);
             var other = new Api.TrackInfo("t2", "Other", "Artist", null, MediaType.Audio, 30, 0, DateTime.UtcNow, DateTime.UtcNow);
-            modelService.RegisterMatches(new[] { "m5", "m3", "m1", "m4", "m2" }.Select(id => Match(id, matched)).Append(Match("x1", other)), new Dictionary<string, string>());
+            var t0 = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            modelService.RegisterMatches(new[] { 5, 3, 1, 4, 2 }.Select(i => Match($"m{i}", matched, $"stream-{i}", t0.AddSeconds(i))).Append(Match("x1", other, "stream-100", t0)), new Dictionary<string, string>());
 
             var pages = new List<string[]>();
             var cursor = string.Empty;
@@ -121,16 +122,28 @@ namespace SoundFingerprinting.Alsavio.Tests
             while (cursor != string.Empty);
 
             Assert.Equal(new[] { new[] { "m1", "m2" }, new[] { "m3", "m4" }, new[] { "m5" } }, pages);
-            modelService.RegisterMatches(new[] { Match("m3", other) }, new Dictionary<string, string>());
+
+            // the stream and the time the match happened narrow a query, a range query keeps the 10 s matches overlapping it
+            string[] Ids(string streamId, double from, double to, FromToQueryType type) => modelService
+                .GetMatches(new MatchesQueryParams(string.Empty, t0.AddSeconds(from), t0.AddSeconds(to), type, streamId, 10, new[] { "trackId:t1" }, null))
+                .Results.Select(m => m.Id).ToArray();
+            Assert.Equal(new[] { "m4" }, Ids("stream-4", 0, 10, FromToQueryType.PointQuery));
+            Assert.Equal(new[] { "m2", "m3" }, Ids(null, 1.5, 3.5, FromToQueryType.PointQuery));
+            Assert.Equal(new[] { "m1", "m2", "m3" }, Ids(null, 3.5, 3.6, FromToQueryType.RangeQuery));
+            Assert.Throws<SoundFingerprintingAlsavioException>(() => modelService.DeleteMatches(new DeleteMatchesQueryParams(new[] { "colour:blue" })));
+
+            modelService.RegisterMatches(new[] { Match("m3", other, "stream-3", t0) }, new Dictionary<string, string>());
             Assert.Equal(new[] { "m3", "x1" }, modelService.GetMatches(Params("t2", 10, string.Empty)).Results.Select(m => m.Id));
             Assert.Equal(4, modelService.DeleteMatches(new DeleteMatchesQueryParams(new[] { "trackId:t1" })));
-            Assert.Equal(0, modelService.GetMatches(Params("t1", 10, string.Empty)).TotalCount);
+            var empty = modelService.GetMatches(Params("t1", 10, string.Empty));
+            Assert.Equal((0, 0, string.Empty), (empty.TotalCount, empty.Count, empty.Cursor.Next));
+            Assert.Empty(empty.Facets);
         }
 
-        private static Api.AVQueryMatch Match(string id, Api.TrackInfo track)
+        private static Api.AVQueryMatch Match(string id, Api.TrackInfo track, string streamId, DateTime matchedAt)
         {
             var coverage = new Api.Coverage(0, 0, 10, 10, 10, 10, 10, 30, Enumerable.Empty<Api.Gap>(), Enumerable.Empty<Api.Gap>());
-            return new Api.AVQueryMatch(id, track, new Api.QueryMatch(id, coverage, DateTime.UtcNow), null, "stream", ReviewStatus.None, DateTime.UtcNow);
+            return new Api.AVQueryMatch(id, track, new Api.QueryMatch(id, coverage, matchedAt), null, streamId, ReviewStatus.None, DateTime.UtcNow);
         }
 
         internal static MatchesQueryParams Params(string trackId, int limit, string cursor) =>

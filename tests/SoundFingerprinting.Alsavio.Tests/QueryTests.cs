@@ -65,12 +65,15 @@ namespace SoundFingerprinting.Alsavio.Tests
             var tracks = new[] { Noise(20, 1), Noise(20, 2), Noise(20, 3) };
             for (int i = 0; i < tracks.Length; ++i)
             {
-                Insert(sharding, $"t{i}", tracks[i]);
+                Insert(sharding, $"t{i}", tracks[i], new Dictionary<string, string> { ["retag"] = "true" });
             }
 
             Assert.Equal(new[] { new[] { "t0", "t2" }, new[] { "t1" } }, shards.Select(s => s.GetTrackIds().OrderBy(id => id).ToArray()));
             var service = new AVQueryFingerprintService(sharding, new DefaultAVQueryConfiguration());
             Assert.Equal(new[] { ("t0", 5d), ("t1", 5d), ("t2", 5d) }, tracks.Select(t => service.Query(Hash(t[(5 * Rate)..(15 * Rate)]).Audio).ResultEntries.Single()).Select(e => (e.Track.Id, e.TrackMatchStartsAt)));
+            Assert.Equal("true", service.Query(Hash(tracks[1][(5 * Rate)..(15 * Rate)]).Audio).ResultEntries.Single().Track.MetaFields["retag"]);
+            var twoShards = sharding.QueryEfficiently(Hash(tracks[2][(5 * Rate)..(10 * Rate)].Concat(tracks[1][(5 * Rate)..(10 * Rate)]).ToArray()).Audio, new DefaultQueryConfiguration());
+            Assert.Equal(new[] { "t1", "t2" }, sharding.ReadTracksByReferences(twoShards.GetMatches().Select(c => c.Key)).Select(t => t.Id).OrderBy(id => id));
             Assert.Equal("t1", sharding.ReadTrackById("t1").Title);
             Assert.Equal(Hash(tracks[1]).Audio.Count, sharding.ReadHashesByTrackId("t1").Audio.Count);
             Assert.Equal(new[] { "t0", "t1", "t2" }, sharding.GetTrackIds().OrderBy(id => id));

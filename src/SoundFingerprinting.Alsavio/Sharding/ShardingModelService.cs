@@ -135,13 +135,13 @@ namespace SoundFingerprinting.Alsavio.Sharding
         /// </returns>
         public Candidates QueryEfficiently(Hashes hashes, QueryConfiguration config)
         {
-            var candidates = this.shards.AsParallel().Select(sh => sh.QueryEfficiently(hashes, config)).ToList();
+            var candidates = this.shards.AsParallel().Select((sh, index) => (Index: index, Candidates: sh.QueryEfficiently(hashes, config))).ToList();
             var resultCandidates = new Candidates();
             foreach (var candidate in candidates)
             {
-                foreach (var matchesForTrack in candidate.GetMatches())
+                foreach (var matchesForTrack in candidate.Candidates.GetMatches())
                 {
-                    resultCandidates.AddMatchesForTrack(matchesForTrack.Key, matchesForTrack.Value.ToArray());
+                    resultCandidates.AddMatchesForTrack(new CompoundModelReference<int>(candidate.Index, matchesForTrack.Key), matchesForTrack.Value.ToArray());
                 }
             }
 
@@ -232,7 +232,7 @@ namespace SoundFingerprinting.Alsavio.Sharding
         private static TrackData AddShardIndex(TrackData data, int shardIndex)
         {
             var trackReference = new CompoundModelReference<int>(shardIndex, data.TrackReference);
-            return new TrackData(data.Id, data.Artist, data.Title, data.Length, trackReference);
+            return new TrackData(data.Id, data.Artist, data.Title, data.Length, trackReference, data.MetaFields, data.MediaType);
         }
 
         /// <summary>

@@ -6,12 +6,12 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Query;
 public enum FromToQueryType
 {
     /// <summary>
-    ///  Matches registered within the interval.
+    ///  Matches that happened (their matched-at time) within the interval.
     /// </summary>
     PointQuery = 0,
 
     /// <summary>
-    ///  Matches overlapping the interval.
+    ///  Matches whose matched stretch of the stream (from their matched-at time, for their query coverage length) overlaps the interval.
     /// </summary>
     RangeQuery = 1
 }

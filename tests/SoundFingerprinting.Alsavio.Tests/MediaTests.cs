@@ -31,7 +31,7 @@ namespace SoundFingerprinting.Alsavio.Tests
 
             Assert.Null(track.Video);
             Assert.Equal(SampleRate, track.Audio.Samples.SampleRate);
-            Assert.InRange(track.Audio.Samples.Samples.Length, 3 * SampleRate - 600, 3 * SampleRate);
+            Assert.Equal(3 * SampleRate, track.Audio.Samples.Samples.Length);
             Assert.InRange(ZeroCrossingsOfSecondSecond(track.Audio.Samples.Samples, SampleRate), 878, 882);
         }
 
@@ -66,15 +66,16 @@ namespace SoundFingerprinting.Alsavio.Tests
         [Fact]
         public async Task ReadsRealtimeSourceInConsecutiveChunks()
         {
-            string file = Media.Sine(10);
+            // a reader slower than the file still gets every chunk
+            string file = Media.Sine(5);
             var chunks = new List<float[]>();
-            await foreach (var track in dataService.ReadTrackFromRealtimeSource(file, MediaType.Audio, 3, Configuration(), CancellationToken.None))
+            await foreach (var track in dataService.ReadTrackFromRealtimeSource(file, MediaType.Audio, 0.05, Configuration(), CancellationToken.None))
             {
                 chunks.Add(track.Audio.Samples.Samples);
+                await Task.Delay(5);
             }
 
-            Assert.Equal(4, chunks.Count);
-            Assert.All(chunks.Take(3), chunk => Assert.InRange(chunk.Length, 3 * SampleRate - 1536, 3 * SampleRate + 1536));
+            Assert.Equal(100, chunks.Count);
             Assert.Equal(dataService.ReadTrack(file, MediaType.Audio, 0, Configuration()).Audio.Samples.Samples, chunks.SelectMany(chunk => chunk));
         }
 
@@ -104,13 +105,13 @@ namespace SoundFingerprinting.Alsavio.Tests
         [Fact]
         public void ReadsAndWritesTags()
         {
-            string file = Media.Make(".mp3", "-f lavfi -i sine=duration=1 -metadata title=Song -metadata artist=Someone");
+            string file = Media.Make(".mp3", "-f lavfi -i sine=duration=1 -metadata title=Song -metadata artist=Someone -metadata album_artist=Band");
             var tags = new FFmpegTagService(NullLoggerFactory.Instance);
 
             tags.SetTagByKey(file, new[] { new KeyValuePair<string, string>("album", "Best Of") });
 
             var info = tags.GetTagInfo(file);
-            Assert.Equal(("Song", "Someone", "Best Of"), (info.Title, info.Artist, info.Album));
+            Assert.Equal(("Song", "Someone", "Best Of", "Band"), (info.Title, info.Artist, info.Album, info.AlbumArtist));
             Assert.True(tags.TryGetTagByKey(file, "ALBUM", out string album));
             Assert.Equal("Best Of", album);
             Assert.False(tags.TryGetTagByKey(file, "composer", out _));

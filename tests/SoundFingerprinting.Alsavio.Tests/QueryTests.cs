@@ -49,6 +49,10 @@ namespace SoundFingerprinting.Alsavio.Tests
             Assert.Equal(("t1", 10d), (viaCommand.TrackId, viaCommand.Audio.TrackMatchStartsAt));
             Assert.Empty(service.Query(Hash(Noise(10, 3)).Audio).ResultEntries);
 
+            // a clip off the tracks' 1/8 s grid is found through the finer stride of the query configuration
+            var offGrid = service.Query(Hash(track[(33 * Rate / 10)..(133 * Rate / 10)], configuration: new DefaultAVQueryConfiguration().FingerprintConfiguration).Audio).ResultEntries.Single();
+            Assert.Equal(3.3, offGrid.TrackMatchStartsAt - offGrid.QueryMatchStartsAt, 0.13);
+
             var candidates = modelService.QueryEfficiently(clip, new DefaultQueryConfiguration()).GetMatches().Single();
             Assert.Equal("t1", modelService.ReadTracksByReferences(new[] { candidates.Key }).Single().Id);
             Assert.Equal(clip.Count, candidates.Value.Count());
@@ -177,9 +181,10 @@ namespace SoundFingerprinting.Alsavio.Tests
             return new Frames(Enumerable.Range(0, seconds * 10).Select(i => new Frame(Enumerable.Range(0, 16 * 9).Select(_ => (float)random.NextDouble()).ToArray(), 9, 16, i / 10f, (uint)i)), "frames", 10);
         }
 
-        private static AVHashes Hash(float[] samples, Frames frames = null) =>
+        private static AVHashes Hash(float[] samples, Frames frames = null, AVFingerprintConfiguration configuration = null) =>
             FingerprintCommandBuilder.Instance.BuildFingerprintCommand()
                 .From(new AVTrack(new AudioTrack(new AudioSamples(samples, "samples", Rate)), frames == null ? null : new VideoTrack(frames)))
+                .WithFingerprintConfig(configuration ?? new DefaultAVFingerprintConfiguration())
                 .Hash()
                 .Result;
 

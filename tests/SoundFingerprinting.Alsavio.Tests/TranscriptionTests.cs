@@ -7,7 +7,11 @@ namespace SoundFingerprinting.Alsavio.Tests
     using System.Runtime.CompilerServices;
     using System.Text.RegularExpressions;
 
+    using Microsoft.Extensions.Logging.Abstractions;
+
+    using SoundFingerprinting.Alsavio.AudioVideo.Data;
     using SoundFingerprinting.Alsavio.STT;
+    using SoundFingerprinting.Data;
 
     using Xunit;
 
@@ -29,7 +33,7 @@ namespace SoundFingerprinting.Alsavio.Tests
             Assert.All(timed, match => Assert.True(match.Success));
             var times = timed.SelectMany(match => new[] { match.Groups[1].Value, match.Groups[2].Value }).Select(t => TimeSpan.ParseExact(t, @"mm\:ss\.fff", null).TotalSeconds).ToList();
             Assert.Equal(times.OrderBy(t => t), times);
-            Assert.InRange(times.Last(), 1, 10);
+            Assert.InRange(times.Last(), 1, new FFmpegDataService(NullLoggerFactory.Instance).ReadTrack(file, MediaType.Audio, 0, new AVTrackReadConfiguration()).Audio.Samples.Duration);
             Assert.Contains("three", timed.SelectMany(match => match.Groups[3].Value.Split(' ')));
         }
 

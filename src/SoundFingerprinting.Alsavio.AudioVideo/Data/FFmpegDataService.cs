@@ -54,14 +54,14 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
             });
 
             _ = Task.Run(
-                () =>
+                async () =>
                 {
                     try
                     {
                         foreach (var track in ReadAVTrack(source, mediaType, seconds, int.MaxValue, configuration, cancellationToken))
                         {
                             logger.LogDebug("Read track {Track} from the source {Source}. It becomes available for the readers", track, source);
-                            channel.Writer.TryWrite(track);
+                            await channel.Writer.WriteAsync(track, cancellationToken);
                         }
 
                         channel.Writer.Complete();

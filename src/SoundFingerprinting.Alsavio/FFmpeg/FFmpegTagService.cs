@@ -35,7 +35,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
                 Album = GetTagByKey(metadata, "Album") ?? "",
                 Artist = GetTagByKey(metadata, "Artist") ?? "",
                 Title = GetTagByKey(metadata, "Title") ?? "",
-                AlbumArtist = GetTagByKey(metadata, "AlbumArtist") ?? "",
+                AlbumArtist = GetTagByKey(metadata, "album_artist") ?? "",
                 Genre = GetTagByKey(metadata, "Genre") ?? "",
                 Composer = GetTagByKey(metadata, "Composer") ?? "",
                 ISRC = GetTagByKey(metadata, "ISRC") ?? ""

@@ -83,7 +83,7 @@ namespace SoundFingerprinting.Builder
 
             var relativeTo = DateTime.UtcNow;
             var stopwatch = Stopwatch.StartNew();
-            var audio = source.Audio == null ? null : Fingerprinter.HashAudio(source.Audio.Samples, relativeTo);
+            var audio = source.Audio == null ? null : Fingerprinter.HashAudio(source.Audio.Samples, this.configuration.Audio.Stride, relativeTo);
             double audioTime = stopwatch.Elapsed.TotalMilliseconds;
             var video = source.Video == null ? null : Fingerprinter.HashVideo(source.Video.Frames, this.configuration.Video, relativeTo);
             return new AVHashes(audio, video, new AVFingerprintingTime(audioTime, stopwatch.Elapsed.TotalMilliseconds - audioTime));

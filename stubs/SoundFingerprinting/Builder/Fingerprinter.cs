@@ -10,10 +10,11 @@ namespace SoundFingerprinting.Builder
     using SoundFingerprinting.Data;
 
     /// <summary>
-    ///  Audio: spectrum frames of ~0.37 s (power of two samples, Hann window) every 1/8 s of samples (hop = SampleRate / 8), 33 log-spaced
-    ///  band energies (300-2500 Hz). A fingerprint starts at every frame n and reads frames n..n+4; its 16 hash bins hold the even or odd bits of
-    ///  "band b louder than band b+1" and "band slope grew since the previous frame" of frames n+1..n+4. Since fingerprints sit on a fixed 1/8 s grid,
-    ///  a clip that starts on a multiple of 1/8 s yields exactly the hashes of that part. Silent windows give no fingerprint.
+    ///  Audio: spectrum frames of ~0.37 s (power of two samples, Hann window) every stride samples (1/8 s when none is configured), 33 log-spaced
+    ///  band energies (300-2500 Hz). A fingerprint starts at every frame n and reads five frames ~1/8 s apart (n, n+s, .., n+4s with s stride hops
+    ///  to 1/8 s); its 16 hash bins hold the even or odd bits of "band b louder than band b+1" and "band slope grew since the previous frame" of
+    ///  the last four. With the 1/8 s stride of tracks, a clip that starts on a multiple of 1/8 s yields exactly the hashes of that part; a finer
+    ///  query stride puts some fingerprint within half a stride of each of the track's, wherever the clip starts. Silent windows give no fingerprint.
     ///  Video: one fingerprint per frame, the frame resized to HashingConfig Width x Height grey bytes (kept as original point);
     ///  16 hash bins, each of 16 brightness comparisons of neighbouring cells spread over a 16x9 grid. Flat frames give no fingerprint.
     /// </summary>
@@ -21,9 +22,9 @@ namespace SoundFingerprinting.Builder
     {
         private const int Bands = 33;
 
-        public static Hashes HashAudio(AudioSamples audio, DateTime relativeTo)
+        public static Hashes HashAudio(AudioSamples audio, int stride, DateTime relativeTo)
         {
-            int rate = audio.SampleRate, hop = rate / 8;
+            int rate = audio.SampleRate, hop = stride > 0 ? stride : rate / 8, span = Math.Max(1, (int)Math.Round(rate / 8d / hop));
             int size = 1;
             while (size < rate * 0.35)
             {
@@ -63,9 +64,9 @@ namespace SoundFingerprinting.Builder
             }
 
             var fingerprints = new List<HashedFingerprint>();
-            for (int f = 0; f + 4 < frames; ++f)
+            for (int f = 0; f + (4 * span) < frames; ++f)
             {
-                if (Enumerable.Range(f, 5).Sum(i => loudness[i]) < 1e-6 * size)
+                if (Enumerable.Range(0, 5).Sum(i => loudness[f + (i * span)]) < 1e-6 * size)
                 {
                     continue;
                 }
@@ -73,7 +74,7 @@ namespace SoundFingerprinting.Builder
                 var bins = new int[16];
                 for (int t = 0; t < 4; ++t)
                 {
-                    double[] prev = energies[f + t], cur = energies[f + t + 1];
+                    double[] prev = energies[f + (t * span)], cur = energies[f + ((t + 1) * span)];
                     uint slope = 0, growth = 0;
                     for (int b = 0; b < 32; ++b)
                     {

@@ -23,6 +23,9 @@ namespace SoundFingerprinting.Configuration
     {
         public double FingerprintLengthInSeconds { get; set; }
 
+        /// <summary>Gets or sets the audio samples between fingerprint starts.</summary>
+        public int Stride { get; set; }
+
         public HashingConfig HashingConfig { get; set; }
     }
 
@@ -32,6 +35,7 @@ namespace SoundFingerprinting.Configuration
         public DefaultFingerprintConfiguration()
         {
             this.FingerprintLengthInSeconds = 4804d / 5512;
+            this.Stride = 5512 / 8;
             this.HashingConfig = new HashingConfig { Width = 32, Height = 8 };
         }
     }
@@ -85,7 +89,9 @@ namespace SoundFingerprinting.Configuration
             this.ThresholdVotes = 4;
             this.PermittedGap = 2;
             this.QueryPathReconstructionStrategy = QueryPathReconstructionStrategyType.SingleBestPath;
-            this.FingerprintConfiguration = new DefaultFingerprintConfiguration();
+
+            // a query starts anywhere in a track: its fingerprints come 8 times as often, so that some line up with the track's
+            this.FingerprintConfiguration = new DefaultFingerprintConfiguration { Stride = 5512 / 64 };
         }
     }
 

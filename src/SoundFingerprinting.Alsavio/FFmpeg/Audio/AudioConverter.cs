@@ -47,10 +47,15 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Audio
             }
         }
 
-        public void Flush()
+        public unsafe void Flush()
         {
             if (!flushed)
             {
+                if (CalculateNumberOfOutputSamples(0) > 0)
+                {
+                    ConvertAndStore(null); // drain the samples the resampler still holds
+                }
+
                 while (StoredSamplesCount > 0)
                 {
                     EmitOneFrame();
@@ -82,12 +87,12 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Audio
 
             try
             {
-                var frameSamples = CalculateNumberOfOutputSamples(frame->nb_samples); // the actual number of output samples is estimated
+                var frameSamples = CalculateNumberOfOutputSamples(frame == null ? 0 : frame->nb_samples); // the actual number of output samples is estimated
 
                 AllocSamples(&convertedSamples, frameSamples);
 
-                var inSamples = frame->extended_data;
-                var inCount = frame->nb_samples;
+                var inSamples = frame == null ? null : frame->extended_data;
+                var inCount = frame == null ? 0 : frame->nb_samples;
 
                 // convert to output buffer
                 frameSamples = swr_convert(context, convertedSamples, frameSamples, inSamples, inCount).ThrowExceptionIfError();

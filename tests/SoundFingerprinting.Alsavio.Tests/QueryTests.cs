@@ -184,7 +184,7 @@ namespace SoundFingerprinting.Alsavio.Tests
         private static AVHashes Hash(float[] samples, Frames frames = null, AVFingerprintConfiguration configuration = null) =>
             FingerprintCommandBuilder.Instance.BuildFingerprintCommand()
                 .From(new AVTrack(new AudioTrack(new AudioSamples(samples, "samples", Rate)), frames == null ? null : new VideoTrack(frames)))
-                .WithFingerprintConfig(configuration ?? new DefaultAVFingerprintConfiguration())
+                .WithFingerprintConfig(defaults => configuration ?? defaults)
                 .Hash()
                 .Result;
 

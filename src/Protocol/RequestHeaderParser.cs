@@ -19,7 +19,7 @@ namespace SoundFingerprinting.Alsavio.Protocol
         {
             var buffer = new byte[4]; // operation code + version
 
-            var readBytes = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken).ConfigureAwait(false);
+            var readBytes = await stream.ReadAtLeastAsync(buffer, buffer.Length, false, cancellationToken).ConfigureAwait(false);
 
             if (readBytes != buffer.Length)
             {
@@ -46,7 +46,7 @@ namespace SoundFingerprinting.Alsavio.Protocol
             var extendedBuffer = new byte[5]; // 5 bytes for compression method + body length
 
             // we've read version and operation, read next 5 bytes
-            var extendedBytesRead = await stream.ReadAsync(extendedBuffer, 0, extendedBuffer.Length, cancellationToken)
+            var extendedBytesRead = await stream.ReadAtLeastAsync(extendedBuffer, extendedBuffer.Length, false, cancellationToken)
                 .ConfigureAwait(false);
 
             if (extendedBytesRead != extendedBuffer.Length)

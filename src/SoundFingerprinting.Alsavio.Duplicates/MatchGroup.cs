@@ -83,6 +83,11 @@ public class MatchGroup
             throw new ArgumentException("Can't group matches that come from different query streams", nameof(match.QueryMatch));
         }
 
+        if (match.QueryMatch.Start > RegionEnd)
+        {
+            return false;
+        }
+
         AddMatch(match);
         return true;
     }

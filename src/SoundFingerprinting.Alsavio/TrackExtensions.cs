@@ -67,8 +67,8 @@ namespace SoundFingerprinting.Alsavio
         private static readonly Dictionary<string, Func<Api.TrackInfo, string>> InternalKeys =
             new Dictionary<string, Func<Api.TrackInfo, string>>
             {
-                { AudioTrackLength, t => string.Format("{0:0.00}", t.AudioTrackLength) },
-                { VideoTrackLength, t => string.Format("{0:0.00}", t.VideoTrackLength) },
+                { AudioTrackLength, t => string.Format(CultureInfo.InvariantCulture, "{0:0.00}", t.AudioTrackLength) },
+                { VideoTrackLength, t => string.Format(CultureInfo.InvariantCulture, "{0:0.00}", t.VideoTrackLength) },
                 { InsertDate, t => t.InsertDate == DateTime.MinValue ? string.Empty : string.Format("{0:O}", t.InsertDate) },
                 { AudioInsertDate, t => string.Empty },
                 { VideoInsertDate, t => string.Empty },
@@ -174,7 +174,7 @@ namespace SoundFingerprinting.Alsavio
         /// </param>
         public static void SetAudioTrackLength(this TrackInfo track, double length)
         {
-            track.MetaFields[AudioTrackLength] = string.Format("{0:0.00}", length);
+            track.MetaFields[AudioTrackLength] = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", length);
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace SoundFingerprinting.Alsavio
         /// </returns>
         public static double GetAudioTrackLength(this TrackInfo track)
         {
-            return track.MetaFields.TryGetValue(AudioTrackLength, out var val) && double.TryParse(val, out var length)
+            return track.MetaFields.TryGetValue(AudioTrackLength, out var val) && double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var length)
                        ? length
                        : 0;
         }
@@ -204,7 +204,7 @@ namespace SoundFingerprinting.Alsavio
         /// </param>
         public static void SetVideoTrackLength(this TrackInfo track, double length)
         {
-            track.MetaFields[VideoTrackLength] = string.Format("{0:0.00}", length);
+            track.MetaFields[VideoTrackLength] = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", length);
         }
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace SoundFingerprinting.Alsavio
         /// </returns>
         public static double GetVideoTrackLength(this TrackInfo track)
         {
-            return track.MetaFields.TryGetValue(VideoTrackLength, out var val) && double.TryParse(val, out var length)
+            return track.MetaFields.TryGetValue(VideoTrackLength, out var val) && double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out var length)
                        ? length
                        : 0;
         }
@@ -487,7 +487,7 @@ namespace SoundFingerprinting.Alsavio
             SetVideoTrackLength(result, video.GetVideoTrackLength());
             SetVideoOriginalPointsCount(result, video.GetVideoOriginalPointsCount());
 
-            result.SetInsertDate(audio.GetInsertDate() < video.GetInsertDate() ? audio.GetInsertDate() : video.GetInsertDate());
+            result.SetInsertDate(video.GetInsertDate() == DateTime.MinValue || (audio.GetInsertDate() != DateTime.MinValue && audio.GetInsertDate() < video.GetInsertDate()) ? audio.GetInsertDate() : video.GetInsertDate());
             result.SetLastModifiedTime(audio.GetLastModifiedTime() > video.GetLastModifiedTime() ? audio.GetLastModifiedTime() : video.GetLastModifiedTime());
 
             foreach (var field in audio.GetMetaFieldsCopyExceptInternalKeysForApi().Concat(video.GetMetaFieldsCopyExceptInternalKeysForApi()))
@@ -610,7 +610,7 @@ namespace SoundFingerprinting.Alsavio
             }
             
             return track.MetaFields
-                .Where(kv => System.Text.RegularExpressions.Regex.Match(kv.Key, key + @"\.\d+").Success)
+                .Where(kv => System.Text.RegularExpressions.Regex.Match(kv.Key, "^" + System.Text.RegularExpressions.Regex.Escape(key) + @"\.\d+$").Success)
                 .Select(a => a.Value);
         }
 
@@ -647,7 +647,7 @@ namespace SoundFingerprinting.Alsavio
                         break;
                 }
 
-                metaFields[key] = string.Format("{0:0.00}", trackData.Length);
+                metaFields[key] = string.Format(CultureInfo.InvariantCulture, "{0:0.00}", trackData.Length);
             }
 
             if (trackData.MediaType == MediaType.Video

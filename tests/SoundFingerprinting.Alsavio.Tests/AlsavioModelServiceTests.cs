@@ -2,9 +2,14 @@ namespace SoundFingerprinting.Alsavio.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.Threading;
+    using System.Threading.Tasks;
+
+    using Microsoft.Extensions.Logging.Abstractions;
 
     using SoundFingerprinting.Alsavio.AudioVideo.Query;
     using SoundFingerprinting.Alsavio.Protocol;
@@ -60,6 +65,16 @@ namespace SoundFingerprinting.Alsavio.Tests
 
             Assert.Equal(hashes.Select(f => f.HashBins), modelService.ReadHashesByTrackId("t1").Audio.Select(f => f.HashBins));
             Assert.Throws<SoundFingerprintingAlsavioException>(() => fixture.CreateModelService(compression, new Credentials("client", keys.GenerateKey(64))));
+        }
+
+        [Fact]
+        public async Task RequestHeaderArrivingByteByByteIsReadWhole()
+        {
+            var header = new RequestHeader(OperationCode.Insert, 1, CompressionMethod.GZip, 1234);
+
+            var parsed = await new RequestHeaderParser(NullLoggerFactory.Instance).ParseAsync(new OneByteAtATimeStream(header.GetBytes()), CancellationToken.None);
+
+            Assert.Equal((OperationCode.Insert, (ushort)1, CompressionMethod.GZip, 1234u), (parsed.Operation, parsed.Version, parsed.CompressionMethod, parsed.PayloadLength));
         }
 
         [Fact]
@@ -164,6 +179,18 @@ namespace SoundFingerprinting.Alsavio.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return new AlsavioServerAddress("127.0.0.1", port);
+        }
+
+        private sealed class OneByteAtATimeStream : MemoryStream
+        {
+            public OneByteAtATimeStream(byte[] buffer)
+                : base(buffer)
+            {
+            }
+
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+
+            public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 1)]);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace SoundFingerprinting.Alsavio.Tests
             Assert.Equal(2 / Math.Sqrt(8), population.StandardError, 6);
             Assert.Equal(32d / 7, values.GetExtendedStatistics().Variance, 6);
 
-            Assert.Same(IntSummaryStatistics.Empty, Array.Empty<int>().GetSummaryStatistics());
+            Assert.Equal(0L, Array.Empty<int>().GetSummaryStatistics().Count);
             Assert.Throws<ArgumentOutOfRangeException>(() => new[] { 1 }.GetExtendedStatistics());
             Assert.Throws<ArgumentOutOfRangeException>(() => Array.Empty<int>().GetExtendedStatistics(false));
         }
@@ -112,9 +112,9 @@ namespace SoundFingerprinting.Alsavio.Tests
                 new CompletedStreamMatch(streamId, t0.AddSeconds(from), t0.AddSeconds(to), TimeSpan.FromSeconds(to - from)),
                 new CompletedStreamMatch("other", t0, t0.AddSeconds(to - from), TimeSpan.FromSeconds(to - from)));
 
-            var group = MatchGroup.GroupMatches(new[] { MatchAt("s", 30, 40), MatchAt("s", 0, 10) }, "s").Single();
-            Assert.Equal(40, group.Length);
-            Assert.Equal(t0, group.Matches.First().QueryMatch.Start);
+            var groups = MatchGroup.GroupMatches(new[] { MatchAt("s", 30, 40), MatchAt("s", 0, 10), MatchAt("s", 5, 20) }, "s").ToList();
+            Assert.Equal(new[] { 10d, 20d }, groups.Select(group => group.Length));
+            Assert.Equal(t0, groups.Last().Matches.First().QueryMatch.Start);
             Assert.Throws<ArgumentException>(() => MatchGroup.GroupMatches(new[] { MatchAt("s", 0, 10), MatchAt("x", 20, 30) }, "s").ToList());
         }
 
@@ -154,6 +154,30 @@ namespace SoundFingerprinting.Alsavio.Tests
 
             Assert.Equal(new[] { 2, 3 }, read);
             Assert.Throws<InvalidOperationException>(() => channel.Add(4));
+        }
+    }
+
+    [CollectionDefinition(nameof(LocalTimeZoneTests), DisableParallelization = true)]
+    [Collection(nameof(LocalTimeZoneTests))]
+    public class LocalTimeZoneTests
+    {
+        [Fact]
+        public void LocalTimeGivesTheSameEpochAsItsUtcTime()
+        {
+            // runs alone: it moves the process to a time zone off UTC
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                var date = new DateTime(2024, 2, 29, 12, 30, 15, DateTimeKind.Utc);
+                Assert.Equal(1709209815L, date.ToLocalTime().ToUnixEpochTime());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }

@@ -61,6 +61,13 @@ namespace SoundFingerprinting.Alsavio.Tests
                     Assert.InRange(m.Audio.Coverage.TrackCoverageLength, 9, 10.01);
                 });
             }
+
+            // a region that cannot be inserted (its start passes the last date there is) takes the split tracks inserted before it away again
+            var tracks = modelService.GetTrackIds().ToList();
+            var other = new AudioSamples(Enumerable.Range(0, 30 * 5512).Select(_ => (float)(random.NextDouble() - 0.5)).ToArray(), "late", 5512);
+            var late = new TrackInfo("late", "Ads", "Artist", new Dictionary<string, string> { ["startsAt"] = "9999-12-31T23:59:50.0000000" }, MediaType.Audio);
+            await service.SplitAndReassignMatchesAsync(late, await FingerprintCommandBuilder.Instance.BuildFingerprintCommand().From(other).Hash(), new[] { new SplitRegion("late", 0, 5), new SplitRegion("late", 10, 10) });
+            Assert.Equal(tracks, modelService.GetTrackIds());
         }
 
         private static MatchesQueryParams Params(string trackId) => AlsavioModelServiceTests.Params(trackId, 1000, string.Empty);

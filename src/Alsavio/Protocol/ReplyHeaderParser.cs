@@ -11,7 +11,7 @@ namespace SoundFingerprinting.Alsavio.Protocol
         {
             var headerBytes = new byte[ReplyHeader.Size];
 
-            if (stream.Read(headerBytes, 0, headerBytes.Length) != headerBytes.Length)
+            if (stream.ReadAtLeast(headerBytes, headerBytes.Length, false) != headerBytes.Length)
             {
                 throw new SoundFingerprintingAlsavioException("Server forcibly closed the connection from the client");
             }

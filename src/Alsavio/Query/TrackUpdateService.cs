@@ -92,7 +92,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                         var modelService = this.modelServiceFactory.Create();
                         try
                         {
-                            tracks = await this.InsertTracksSplitByRegions(track, hashes, splitRegions, modelService);
+                            await this.InsertTracksSplitByRegions(track, hashes, splitRegions, modelService, tracks);
                             this.RegisterMatchesForSplitTracks(track.Id, tracks, modelService);
                             var numberMatchesDeleted = modelService.DeleteMatches(new DeleteMatchesQueryParams(new[] { $"trackId:{track.Id}" }));
                             this.logger.LogInformation("Deleted {Count} matches for track {TrackId}", numberMatchesDeleted, track.Id);
@@ -161,10 +161,8 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
             while (registeredCount < matchesCountTotal);
         }
 
-        private async Task<IDictionary<TrackInfo, SplitRegion>> InsertTracksSplitByRegions(TrackInfo track, AVHashes hashes, IEnumerable<SplitRegion> splitRegions, IModelService modelService)
+        private async Task<IDictionary<TrackInfo, SplitRegion>> InsertTracksSplitByRegions(TrackInfo track, AVHashes hashes, IEnumerable<SplitRegion> splitRegions, IModelService modelService, IDictionary<TrackInfo, SplitRegion> result)
         {
-            var result = new Dictionary<TrackInfo, SplitRegion>();
-
             foreach (var region in splitRegions)
             {
                 var (a, v) = hashes;
@@ -186,7 +184,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                 var splitTrack = track.GetCleanCopy(true);
                 var startsAt = DateTime.ParseExact(splitTrack.MetaFields["startsAt"], "O", CultureInfo.InvariantCulture).AddSeconds(region.StartsAt);
                 splitTrack.MetaFields["startsAt"] = startsAt.ToString("O");
-                splitTrack.MetaFields["length"] = $"{region.Length:0.00}";
+                splitTrack.MetaFields["length"] = region.Length.ToString("0.00", CultureInfo.InvariantCulture);
                 splitTrack.MetaFields["split"] = "true";
 
                 modelService.Insert(splitTrack, avHashes);

@@ -53,15 +53,18 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
                 FullMode = BoundedChannelFullMode.Wait,
             });
 
+            // the reader stops when the consumer stops iterating, not only when the caller's token is cancelled
+            using var readerCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var readerToken = readerCancellation.Token;
             _ = Task.Run(
                 async () =>
                 {
                     try
                     {
-                        foreach (var track in ReadAVTrack(source, mediaType, seconds, int.MaxValue, configuration, cancellationToken))
+                        foreach (var track in ReadAVTrack(source, mediaType, seconds, int.MaxValue, configuration, readerToken))
                         {
                             logger.LogDebug("Read track {Track} from the source {Source}. It becomes available for the readers", track, source);
-                            await channel.Writer.WriteAsync(track, cancellationToken);
+                            await channel.Writer.WriteAsync(track, readerToken);
                         }
 
                         channel.Writer.Complete();
@@ -72,10 +75,17 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
                     }
                 });
 
-            while (await channel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+            try
             {
-                logger.LogDebug("Waiting for a track from source {Source} to become available", source);
-                yield return await channel.Reader.ReadAsync(cancellationToken);
+                while (await channel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    logger.LogDebug("Waiting for a track from source {Source} to become available", source);
+                    yield return await channel.Reader.ReadAsync(cancellationToken);
+                }
+            }
+            finally
+            {
+                readerCancellation.Cancel();
             }
         }
 

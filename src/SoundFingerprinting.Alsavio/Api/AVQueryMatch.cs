@@ -57,7 +57,7 @@ namespace SoundFingerprinting.Alsavio.Api
             {
                 if (Audio is not null && Video is not null)
                 {
-                    return new DateTime(Math.Min(Audio.MatchedAt.Ticks, Video.MatchedAt.Ticks));
+                    return new DateTime(Math.Min(Audio.MatchedAt.Ticks, Video.MatchedAt.Ticks), Audio.MatchedAt.Kind);
                 }
 
                 if (Video is not null)

@@ -30,9 +30,18 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
             }
 
             this.context = ffmpeg.avcodec_alloc_context3(codec);
-            ffmpeg.avcodec_parameters_to_context(this.context, stream->codecpar).ThrowExceptionIfError();
-            this.context->pkt_timebase = stream->time_base;
-            ffmpeg.avcodec_open2(this.context, codec, null).ThrowExceptionIfError();
+            try
+            {
+                ffmpeg.avcodec_parameters_to_context(this.context, stream->codecpar).ThrowExceptionIfError();
+                this.context->pkt_timebase = stream->time_base;
+                ffmpeg.avcodec_open2(this.context, codec, null).ThrowExceptionIfError();
+            }
+            catch
+            {
+                this.Dispose();
+                throw;
+            }
+
             this.frame = ffmpeg.av_frame_alloc();
         }
 

@@ -44,24 +44,32 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
             }
 
             this.context = input;
-            this.packet = ffmpeg.av_packet_alloc();
-            ffmpeg.avformat_find_stream_info(this.context, null).ThrowExceptionIfError();
-            for (int i = 0; i < this.context->nb_streams; i++)
+            try
             {
-                var stream = this.context->streams[i];
-                var type = stream->codecpar->codec_type;
-                if (type == AVMediaType.AVMEDIA_TYPE_AUDIO && (mediaType & MediaType.Audio) != 0)
+                this.packet = ffmpeg.av_packet_alloc();
+                ffmpeg.avformat_find_stream_info(this.context, null).ThrowExceptionIfError();
+                for (int i = 0; i < this.context->nb_streams; i++)
                 {
-                    var decoder = new AudioDecoder(stream, loggerFactory);
-                    this.AudioDecoders.Add(decoder);
-                    this.decoders[i] = decoder;
+                    var stream = this.context->streams[i];
+                    var type = stream->codecpar->codec_type;
+                    if (type == AVMediaType.AVMEDIA_TYPE_AUDIO && (mediaType & MediaType.Audio) != 0)
+                    {
+                        var decoder = new AudioDecoder(stream, loggerFactory);
+                        this.AudioDecoders.Add(decoder);
+                        this.decoders[i] = decoder;
+                    }
+                    else if (type == AVMediaType.AVMEDIA_TYPE_VIDEO && (mediaType & MediaType.Video) != 0)
+                    {
+                        var decoder = new VideoDecoder(stream, loggerFactory);
+                        this.VideoDecoders.Add(decoder);
+                        this.decoders[i] = decoder;
+                    }
                 }
-                else if (type == AVMediaType.AVMEDIA_TYPE_VIDEO && (mediaType & MediaType.Video) != 0)
-                {
-                    var decoder = new VideoDecoder(stream, loggerFactory);
-                    this.VideoDecoders.Add(decoder);
-                    this.decoders[i] = decoder;
-                }
+            }
+            catch
+            {
+                this.Dispose();
+                throw;
             }
         }
 

@@ -3,6 +3,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
     using System.Text;
 
@@ -87,7 +88,8 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
                 var data = (float*)frame->data[0];
                 var expectedNumberOfSamples = frame->nb_samples * expectedChannels;
 
-                for (var addedCurrentSamples = 0; addedCurrentSamples < expectedNumberOfSamples && addedSamples < source.Length; addedSamples++)
+                var addedCurrentSamples = 0;
+                for (; addedCurrentSamples < expectedNumberOfSamples && addedSamples < source.Length; addedSamples++)
                 {
                     if (expectedChannels == 1)
                     {
@@ -109,6 +111,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
                     addedCurrentSamples += expectedChannels;
                 }
 
+                frame->nb_samples = addedCurrentSamples / expectedChannels;
                 Encode(context, frame, packet, stream);
             }
 
@@ -117,7 +120,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
         public static void EncodeWithIdTag(string sourceMediaFile, string targetMediaFile, string idTagValue, string codec = "mp3")
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo = new ProcessStartInfo("ffmpeg", $"-y -v warning -i {QuoteArgument(sourceMediaFile)} -acodec {QuoteArgument(codec)} -metadata id={QuoteArgument(idTagValue)} -movflags use_metadata_tags {QuoteArgument(targetMediaFile)}");
             process.Start();
             process.WaitForExit();
@@ -128,8 +131,8 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
             var extension = Path.GetExtension(fullMediaPath);
             var targetFile = Path.Combine(Path.GetTempPath(), targetFilename + extension);
 
-            var process = new Process();
-            process.StartInfo = new ProcessStartInfo("ffmpeg", $"-y -v warning -i {QuoteArgument(fullMediaPath)} -ss {startOffsetSeconds} -t {durationSeconds} -c copy {QuoteArgument(targetFile)}");
+            using var process = new Process();
+            process.StartInfo = new ProcessStartInfo("ffmpeg", $"-y -v warning -i {QuoteArgument(fullMediaPath)} -ss {startOffsetSeconds.ToString(CultureInfo.InvariantCulture)} -t {durationSeconds.ToString(CultureInfo.InvariantCulture)} -c copy {QuoteArgument(targetFile)}");
             process.Start();
             process.WaitForExit();
 

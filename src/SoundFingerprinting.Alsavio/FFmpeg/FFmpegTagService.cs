@@ -83,7 +83,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
                 var metadata = string.Join(" ", tags.Select(kv => $"-metadata {Encoder.QuoteArgument(kv.Key + "=" + kv.Value)}"));
 
-                var process = new Process();
+                using var process = new Process();
 
                 process.StartInfo = new ProcessStartInfo(
                     "ffmpeg",
@@ -91,7 +91,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
                 process.Start();
                 process.WaitForExit();
 
-                if (File.Exists(pathToTempFile))
+                if (process.ExitCode == 0 && File.Exists(pathToTempFile))
                 {
                     File.Delete(pathToMediaFile);
                     File.Move(pathToTempFile, pathToMediaFile);
@@ -126,7 +126,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
             if (dictionaryEntry != null && dictionaryEntry->value != null)
             {
-                tagValue = Marshal.PtrToStringAnsi((IntPtr)dictionaryEntry->value);
+                tagValue = Marshal.PtrToStringUTF8((IntPtr)dictionaryEntry->value);
             }
 
             return tagValue;

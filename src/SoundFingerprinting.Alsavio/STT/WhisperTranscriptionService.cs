@@ -27,7 +27,7 @@ namespace SoundFingerprinting.Alsavio.STT
                 CreateNoWindow = true,
             };
 
-            var process = new Process { StartInfo = processInfo };
+            using var process = new Process { StartInfo = processInfo };
             var lines = new List<string>();
 
             process.OutputDataReceived += (_, args) =>

@@ -8,7 +8,7 @@ namespace SoundFingerprinting.Alsavio.Tools
 
         public static long ToUnixEpochTime(this DateTime dateTime)
         {
-            var timeInterval = (dateTime - Epoch).TotalSeconds;
+            var timeInterval = ((dateTime.Kind == DateTimeKind.Local ? dateTime.ToUniversalTime() : dateTime) - Epoch).TotalSeconds;
             return (long)timeInterval;
         }
 

@@ -11,7 +11,7 @@ namespace SoundFingerprinting.Alsavio.Utils
             var listOfValues = values as IList<int> ?? values.ToList();
             if (!listOfValues.Any())
             {
-                return IntSummaryStatistics.Empty;
+                return new IntSummaryStatistics();
             }
             
             return listOfValues.Aggregate(new IntSummaryStatistics(), (acc, value) => acc.Accept(value));

@@ -390,7 +390,7 @@ public class AVFileRepeatingContentSearcher : IAVFileRepeatingContentSearcher
         {
             ["repeatingContent"] = "true",
             ["startsAt"] = match.Start.ToString(DatePattern, CultureInfo.InvariantCulture),
-            ["length"] = string.Format("{0:0.000}", match.Length.TotalSeconds),
+            ["length"] = string.Format(CultureInfo.InvariantCulture, "{0:0.000}", match.Length.TotalSeconds),
             ["streamId"] = match.StreamId,
         };
 

@@ -54,7 +54,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters.Struc
             var modified1 = img1.Convert(p => (float)(p - avg1));
             var modified2 = img2.Convert(p => (float)(p - avg2));
 
-            var ssim = modified1.Subtract(modified2).ConvertAndUnwrap(x => (byte)(255 - (byte)System.Math.Abs(x)));
+            var ssim = modified1.Subtract(modified2).ConvertAndUnwrap(x => (byte)(255 - (byte)System.Math.Min(255, System.Math.Abs(x))));
             var contoursResult = ssim.Skip(borderWidth).Take(img1.Height - 2 * borderWidth).Select(x => x.Skip(borderWidth).Take(img1.Width - 2 * borderWidth).ToArray()).ToArray();
 
             ImageService.ThresholdInvInPlace(contoursResult, differenceThreshold, 255);

@@ -107,9 +107,9 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Station
         {
             double queryLength = 0d;
             var errorBackoffPolicy = streamingConfig.BackoffPolicy;
+            errorBackoffPolicy.Success();
             while (true) // exit via cancellation token
             {
-                errorBackoffPolicy.Success();
                 double ql = await this.queryCommandBuilder
                     .BuildRealtimeQueryCommand()
                     .From(this.channelRealtimeCollection)

@@ -2,6 +2,7 @@ namespace SoundFingerprinting.Alsavio.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -77,6 +78,14 @@ namespace SoundFingerprinting.Alsavio.Tests
 
             Assert.Equal(100, chunks.Count);
             Assert.Equal(dataService.ReadTrack(file, MediaType.Audio, 0, Configuration()).Audio.Samples.Samples, chunks.SelectMany(chunk => chunk));
+
+            // a reader that stops early lets go of the file
+            await foreach (var track in dataService.ReadTrackFromRealtimeSource(file, MediaType.Audio, 0.05, Configuration(), CancellationToken.None))
+            {
+                break;
+            }
+
+            Assert.True(SpinWait.SpinUntil(() => Directory.EnumerateFiles("/proc/self/fd").All(fd => new FileInfo(fd).LinkTarget != file), 5000));
         }
 
         [Fact]
@@ -116,6 +125,12 @@ namespace SoundFingerprinting.Alsavio.Tests
             Assert.Equal("Best Of", album);
             Assert.False(tags.TryGetTagByKey(file, "composer", out _));
             Assert.False(tags.TryGetTagByKey("/no/such/file.mp3", "album", out _));
+
+            // a file ffmpeg fails to write again (WAV data the OGG muxer refuses) keeps its content
+            string misnamed = Media.Make(".ogg", "-f lavfi -i sine=duration=1 -f wav");
+            long length = new FileInfo(misnamed).Length;
+            tags.SetTagByKey(misnamed, new[] { new KeyValuePair<string, string>("album", "Best Of") });
+            Assert.Equal(length, new FileInfo(misnamed).Length);
         }
 
         [Fact]
@@ -132,6 +147,9 @@ namespace SoundFingerprinting.Alsavio.Tests
 
             Assert.InRange(read.Length, 3 * SampleRate - 600, 3 * SampleRate + 1200);
             Assert.InRange(ZeroCrossingsOfSecondSecond(read, SampleRate), 878, 882);
+
+            // the tone ends with the samples: the last, partly filled frame carries nothing of the frame before it
+            Assert.InRange(Array.FindLastIndex(read, x => Math.Abs(x) > 0.1) - Array.FindIndex(read, x => Math.Abs(x) > 0.1), samples.Length - 20, samples.Length);
             Assert.Throws<FFmpegException>(() => new Encoder(new MemoryStream(), 1000, NullLoggerFactory.Instance));
         }
 
@@ -142,7 +160,11 @@ namespace SoundFingerprinting.Alsavio.Tests
             string tagged = Media.File(".mp3");
 
             Encoder.EncodeWithIdTag(file, tagged, "track-42");
-            string fragment = Encoder.ExtractMediaStreamFragment(file, 1, 2, Path.Combine(Path.GetFileName(Media.Folder), "fragment"));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // writes 1.5 as 1,5
+            string fragment = Encoder.ExtractMediaStreamFragment(file, 1.5, 2, Path.Combine(Path.GetFileName(Media.Folder), "fragment"));
+            CultureInfo.CurrentCulture = culture;
+            Assert.NotNull(fragment);
 
             Assert.True(new FFmpegTagService(NullLoggerFactory.Instance).TryGetTagByKey(tagged, "id", out string id));
             Assert.Equal("track-42", id);

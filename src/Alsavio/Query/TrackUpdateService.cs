@@ -161,7 +161,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
             while (registeredCount < matchesCountTotal);
         }
 
-        private async Task<IDictionary<TrackInfo, SplitRegion>> InsertTracksSplitByRegions(TrackInfo track, AVHashes hashes, IEnumerable<SplitRegion> splitRegions, IModelService modelService, IDictionary<TrackInfo, SplitRegion> result)
+        private async Task InsertTracksSplitByRegions(TrackInfo track, AVHashes hashes, IEnumerable<SplitRegion> splitRegions, IModelService modelService, IDictionary<TrackInfo, SplitRegion> result)
         {
             foreach (var region in splitRegions)
             {
@@ -198,8 +198,6 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
 
                 result[splitTrack] = region;
             }
-
-            return result;
         }
     }
 }

@@ -537,12 +537,11 @@ namespace SoundFingerprinting.Alsavio
             ordinal = 0;
 
             // this is a multi configuration key
-            var regex = System.Text.RegularExpressions.Regex.Match(metaFieldKey, @"\.\d+");
-            if (regex.Success)
+            var match = System.Text.RegularExpressions.Regex.Match(metaFieldKey, @"\.\d+");
+            if (match.Success)
             {
                 escapedKey = System.Text.RegularExpressions.Regex.Replace(metaFieldKey, @"\.\d+", string.Empty);
-                var n = regex.Value.Substring(1);
-                ordinal = int.Parse(n);
+                ordinal = int.Parse(match.Value.Substring(1));
                 return true;
             }
 

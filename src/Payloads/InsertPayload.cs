@@ -6,10 +6,10 @@ namespace SoundFingerprinting.Alsavio.Payloads
     [ProtoContract(SkipConstructor = true)]   
     public sealed class InsertPayload
     {
-        public InsertPayload(TrackInfo trackInfo, Hashes hashedHashes)
+        public InsertPayload(TrackInfo trackInfo, Hashes hashes)
         {
             Track = trackInfo;
-            Hashes = hashedHashes;
+            Hashes = hashes;
         }
 
         [ProtoMember(1)]

@@ -78,16 +78,16 @@ namespace SoundFingerprinting.Alsavio.Protocol
             }
         }
 
-        private static T DecompressGzip<T>(Stream countingStream)
+        private static T DecompressGzip<T>(Stream compressedStream)
         {
-            using var gzipStream = new GZipStream(countingStream, CompressionMode.Decompress, true);
+            using var gzipStream = new GZipStream(compressedStream, CompressionMode.Decompress, true);
 
             return Unpack<T>(gzipStream);
         }
 
-        private static T DecompressDeflate<T>(Stream countingStream)
+        private static T DecompressDeflate<T>(Stream compressedStream)
         {
-            using var deflate = new DeflateStream(countingStream, CompressionMode.Decompress, true);
+            using var deflate = new DeflateStream(compressedStream, CompressionMode.Decompress, true);
 
             return Unpack<T>(deflate);
         }

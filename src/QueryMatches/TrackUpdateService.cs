@@ -122,8 +122,8 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                 return;
             }
 
-            var timest = tracks.ToDictionary(a => a.Key, a => new TimeSegment(a.Value.StartsAt, a.Value.StartsAt + a.Value.Length));
-            this.logger.LogInformation("Splitting query matches for track {TrackId} using the following timestamps [{Timestamps}]", id, string.Join(",", timest.Values.ToList()));
+            var timeSegments = tracks.ToDictionary(a => a.Key, a => new TimeSegment(a.Value.StartsAt, a.Value.StartsAt + a.Value.Length));
+            this.logger.LogInformation("Splitting query matches for track {TrackId} using the following timestamps [{Timestamps}]", id, string.Join(",", timeSegments.Values.ToList()));
 
             string cursor = string.Empty;
             int matchesCountTotal = 0, registeredCount = 0;
@@ -146,7 +146,7 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
                 foreach (var queryMatch in matches.Results)
                 {
                     var splits = ApiToCore.ToAvQueryMatch(queryMatch)
-                        .Split(timest.Keys.ToArray(), timest.Values.ToArray(), 0.4)
+                        .Split(timeSegments.Keys.ToArray(), timeSegments.Values.ToArray(), 0.4)
                         .ToList();
                     splitQueryMatches.AddRange(splits);
                 }

@@ -109,8 +109,8 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
                 return;
             }
 
-            var streamsIds = Directory.EnumerateDirectories(config.OfflineStorage.Path).Select(d => new DirectoryInfo(d).Name).ToList();
-            foreach (var streamId in streamsIds)
+            var streamIds = Directory.EnumerateDirectories(config.OfflineStorage.Path).Select(d => new DirectoryInfo(d).Name).ToList();
+            foreach (var streamId in streamIds)
             {
                 GetOrAddStream(streamId);
             }
@@ -118,15 +118,15 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming
         
         private IAVStationQueryService GetOrAddStream(string streamId)
         {
-            return stations.GetOrAdd(streamId, _ =>
+            return stations.GetOrAdd(streamId, id =>
             {
                 var storage = new PersistentFingerprintStorage(
-                    Path.Combine(config.OfflineStorage.Path, _),
+                    Path.Combine(config.OfflineStorage.Path, id),
                     config.OfflineStorage.FileCountQuota,
                     this.loggerFactory);
                 
                 return new AVStationQueryService(
-                    _, 
+                    id, 
                     this.modelService, 
                     storage, 
                     this.resultFilter,

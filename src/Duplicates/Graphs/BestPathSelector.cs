@@ -52,9 +52,9 @@ namespace SoundFingerprinting.Alsavio.Duplicates.Graphs
 
                 for (int j = i + 1; j < matches.Length; ++j)
                 {
-                    if (TryStitch(matchEntry, matches[j], out double stitchWeigth))
+                    if (TryStitch(matchEntry, matches[j], out double stitchWeight))
                     {
-                        dag.AddEdge(to, j, stitchWeigth);
+                        dag.AddEdge(to, j, stitchWeight);
                     }
                 }
             }

@@ -82,43 +82,43 @@ namespace SoundFingerprinting.Alsavio.Duplicates.Graphs
 
                     for (var i = 1; i < path.Count; i++)
                     {
-                        var queryGapStartsAt =
+                        var queryGapLength =
                             path[i].QueryMatch.QueryMatchStartsAt - path[i - 1].QueryMatch.QueryMatchEndsAt;
-                        var trackGapStartsAt = TrackInQueryStartsAt(path[i]) - TrackInQueryEndsAt(path[i - 1]);
+                        var trackGapLength = TrackInQueryStartsAt(path[i]) - TrackInQueryEndsAt(path[i - 1]);
 
-                        if (this.adLengthStrategy.IsAd(queryGapStartsAt, out _))
+                        if (this.adLengthStrategy.IsAd(queryGapLength, out _))
                         {
                             gapMatches.Add(new MatchEntry(
                                 -1,
                                 new QueryMatchEntry(
                                     -1,
                                     path[i - 1].QueryMatch.QueryMatchEndsAt,
-                                    queryGapStartsAt,
-                                    queryGapStartsAt,
+                                    queryGapLength,
+                                    queryGapLength,
                                     path[0].QueryMatch.QueryLength),
                                 new TrackMatchEntry(
                                     -1,
                                     TrackInQueryEndsAt(path[i - 1]),
-                                    trackGapStartsAt,
-                                    trackGapStartsAt,
-                                    trackGapStartsAt)));
+                                    trackGapLength,
+                                    trackGapLength,
+                                    trackGapLength)));
                         }
                     }
 
                     var lastIdx = path.Count - 1;
-                    var lastQueryGapStartsAt = path[lastIdx].QueryMatch.QueryLength - path[lastIdx].QueryMatch.QueryMatchEndsAt;
+                    var lastQueryGapLength = path[lastIdx].QueryMatch.QueryLength - path[lastIdx].QueryMatch.QueryMatchEndsAt;
                     var lastTrackGap = path[lastIdx].QueryMatch.QueryLength - TrackInQueryEndsAt(path[lastIdx]);
 
                     if (path[lastIdx].QueryMatch.QueryMatchEndsAt < path[lastIdx].QueryMatch.QueryLength
-                        && this.adLengthStrategy.IsAd(lastQueryGapStartsAt, out _))
+                        && this.adLengthStrategy.IsAd(lastQueryGapLength, out _))
                     {
                         gapMatches.Add(new MatchEntry(
                             -1,
                             new QueryMatchEntry(
                                 -1,
                                 path[lastIdx].QueryMatch.QueryMatchEndsAt,
-                                lastQueryGapStartsAt,
-                                lastQueryGapStartsAt,
+                                lastQueryGapLength,
+                                lastQueryGapLength,
                                 path[lastIdx].QueryMatch.QueryLength),
                             new TrackMatchEntry(
                                 -1,

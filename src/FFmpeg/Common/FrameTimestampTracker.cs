@@ -30,11 +30,11 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Common
         public unsafe void Consume(AVFrame* frame)
         {
             logger.LogDebug("Frame timestamp tracker received frame, invoking downstream components");
-            InitializeFirstPtsAndIncrementSeqNumber(frame);
+            InitializeFirstPts(frame);
             Consumed?.Invoke(this, new FrameEventArgs(frame));
         }
 
-        private unsafe void InitializeFirstPtsAndIncrementSeqNumber(AVFrame* frame)
+        private unsafe void InitializeFirstPts(AVFrame* frame)
         {
             if (!firstPtsInitialized)
             {

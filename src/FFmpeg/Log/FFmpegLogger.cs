@@ -9,7 +9,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Log
 {
     internal class FFmpegLogger
     {
-        private static readonly IDictionary<LogLevel, int> NLog2FFmpeg = new SortedDictionary<LogLevel, int>
+        private static readonly IDictionary<LogLevel, int> LogLevel2FFmpeg = new SortedDictionary<LogLevel, int>
         {
             { LogLevel.Trace, ffmpeg.AV_LOG_TRACE },
             { LogLevel.Debug, ffmpeg.AV_LOG_DEBUG },
@@ -20,7 +20,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Log
             { LogLevel.None, ffmpeg.AV_LOG_QUIET }
         };
 
-        private static readonly IDictionary<int, LogLevel> FFmpeg2NLog = NLog2FFmpeg.ToDictionary(p => p.Value, p => p.Key);
+        private static readonly IDictionary<int, LogLevel> FFmpeg2LogLevel = LogLevel2FFmpeg.ToDictionary(p => p.Value, p => p.Key);
 
         private readonly av_log_set_callback_callback callback;
 
@@ -37,9 +37,9 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Log
 
                 ffmpeg.av_log_format_line(ptr, level, format, vl, lineBuffer, lineSize, &printPrefix);
                 var line = Marshal.PtrToStringAnsi((IntPtr)lineBuffer)?.TrimEnd();
-                if (FFmpeg2NLog.ContainsKey(level))
+                if (FFmpeg2LogLevel.ContainsKey(level))
                 {
-                    logger?.Log(FFmpeg2NLog[level], line);
+                    logger?.Log(FFmpeg2LogLevel[level], line);
                 }
                 else
                 {
@@ -50,17 +50,17 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Log
 
         public void Configure()
         {
-            FFmpeg2NLog[ffmpeg.AV_LOG_VERBOSE] = LogLevel.Trace;
-            FFmpeg2NLog[ffmpeg.AV_LOG_PANIC] = LogLevel.Critical;
+            FFmpeg2LogLevel[ffmpeg.AV_LOG_VERBOSE] = LogLevel.Trace;
+            FFmpeg2LogLevel[ffmpeg.AV_LOG_PANIC] = LogLevel.Critical;
             ffmpeg.av_log_set_callback(callback);
 
             // we could actually only set the lowest log level
             // because every other message is logged together with the level
-            foreach (var key in NLog2FFmpeg.Keys)
+            foreach (var key in LogLevel2FFmpeg.Keys)
             {
                 if (logger?.IsEnabled(key) == true)
                 {
-                    ffmpeg.av_log_set_level(NLog2FFmpeg[key] | ffmpeg.AV_LOG_SKIP_REPEATED);
+                    ffmpeg.av_log_set_level(LogLevel2FFmpeg[key] | ffmpeg.AV_LOG_SKIP_REPEATED);
                     return;
                 }
             }

@@ -20,8 +20,8 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters
 
         private static double SummedAVQueryMatchCoverage(AVQueryMatch avQueryMatch)
         {
-            var (v, a) = avQueryMatch;
-            return CoverageWithPermittedGapsLength(v?.Coverage) + CoverageWithPermittedGapsLength(a?.Coverage);
+            var (a, v) = avQueryMatch;
+            return CoverageWithPermittedGapsLength(a?.Coverage) + CoverageWithPermittedGapsLength(v?.Coverage);
         }
 
         private static double CoverageWithPermittedGapsLength(LCS.Coverage coverage)

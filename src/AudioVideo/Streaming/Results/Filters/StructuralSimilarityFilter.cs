@@ -78,7 +78,7 @@ public class StructuralSimilarityFilter : IResultEntryFilter
             return entry;
         }
 
-        var newBestPath = queryPoints.Join(matchedFingerprints, query => query.SequenceNumber,
+        var removedFrames = queryPoints.Join(matchedFingerprints, query => query.SequenceNumber,
                 m => m.QuerySequenceNumber, Tuple.Create)
             .Join(originalPoints, qm => qm.Item2.TrackSequenceNumber, o => o.SequenceNumber,
                 (qm, o) => Tuple.Create(qm.Item1, qm.Item2, o))
@@ -88,18 +88,18 @@ public class StructuralSimilarityFilter : IResultEntryFilter
             .Select(qmo => qmo.Item2)
             .ToList();
 
-        if (!newBestPath.Any())
+        if (!removedFrames.Any())
         {
             return entry; // no need to filter
         }
 
-        var removedFrames = matchedFingerprints.Except(newBestPath).ToList();
-        if (!removedFrames.Any())
+        var newBestPath = matchedFingerprints.Except(removedFrames).ToList();
+        if (!newBestPath.Any())
         {
             return null;
         }
 
-        Coverage coverage = removedFrames.GetCoverages(config.QueryPathReconstructionStrategy, entry.QueryLength,
+        Coverage coverage = newBestPath.GetCoverages(config.QueryPathReconstructionStrategy, entry.QueryLength,
             entry.Coverage.TrackLength, config.FingerprintConfiguration.FingerprintLengthInSeconds,
             config.PermittedGap).First();
         return new ResultEntry(entry.Track, entry.Score, entry.MatchedAt, coverage);

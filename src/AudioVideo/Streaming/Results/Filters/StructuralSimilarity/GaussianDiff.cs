@@ -40,10 +40,10 @@ public class GaussianDiff : IFrameComparator
         }
 
         var kernel = GaussianBlurKernel.Kernel2D(kernelSize, sigma);
-        GrayImage img1Tp = img1.GaussianBlur(kernel);
-        GrayImage img2Tp = img2.GaussianBlur(kernel);
+        GrayImage blurred1 = img1.GaussianBlur(kernel);
+        GrayImage blurred2 = img2.GaussianBlur(kernel);
 
-        var matrix = img1Tp.Subtract(img2Tp).ConvertAndUnwrap(x => (byte)(255 - (byte)Math.Abs(x)));
+        var matrix = blurred1.Subtract(blurred2).ConvertAndUnwrap(x => (byte)(255 - (byte)Math.Abs(x)));
 
         // Removing border moved to SSIM pipeline. Removes confusion about SSIM matrix.
         var trimmed = matrix

@@ -36,8 +36,7 @@ namespace SoundFingerprinting.Alsavio
 
             try
             {
-                NetworkStream stream = tcpClient.GetStream();
-                return protocol.RequestReply<TRequest, TReply>(stream, payload, operation);
+                return protocol.RequestReply<TRequest, TReply>(tcpClient.GetStream(), payload, operation);
             }
             catch (Exception)
             {

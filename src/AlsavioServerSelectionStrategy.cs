@@ -62,9 +62,7 @@ namespace SoundFingerprinting.Alsavio
 
                 // get connection and send data
                 AlsavioClientConnection client = this.clientConnectionPool.GetAlsavioClientConnection(this.stickyConnectionId, rotationList);
-                TReply reply = client.RequestReply<TRequest, TReply>(payload, operation);
-
-                return reply;
+                return client.RequestReply<TRequest, TReply>(payload, operation);
             }
         }
 

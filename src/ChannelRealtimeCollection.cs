@@ -37,8 +37,7 @@ namespace SoundFingerprinting.Alsavio
         {
             while (await InnerChannel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
             {
-                var payload = await InnerChannel.Reader.ReadAsync(cancellationToken);
-                yield return payload;
+                yield return await InnerChannel.Reader.ReadAsync(cancellationToken);
             }
         }
     }

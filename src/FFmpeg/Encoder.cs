@@ -183,7 +183,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
                 if (result == ffmpeg.AVERROR_EOF ||
                     result == ffmpeg.AVERROR(ffmpeg.EAGAIN) ||
-                    result == -35)      // Mac specific EAGAIN value, no other representation is possible (yet)
+                    result == ErrorExtensions.EagainUnix)
                 {
                     ffmpeg.av_packet_unref(pkt);
                     return;
@@ -191,7 +191,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg
 
                 result.ThrowExceptionIfError();
 
-                using var stream = new UnmanagedMemoryStream(pkt->data, (long)pkt->size);
+                using var stream = new UnmanagedMemoryStream(pkt->data, pkt->size);
                 stream.CopyTo(output);
                 ffmpeg.av_packet_unref(pkt);
             }

@@ -19,8 +19,7 @@ namespace SoundFingerprinting.Alsavio.Protocol
 
         public TReply RequestReply<TRequest, TReply>(Stream stream, TRequest payload, OperationCode operation)
         {
-            var utcNow = DateTime.UtcNow;
-            var request = new SoundFingerprintingRequest<TRequest>(payload, operation, utcNow, null);
+            var request = new SoundFingerprintingRequest<TRequest>(payload, operation, DateTime.UtcNow, null);
             this.requestPacker.PackRequest(request, stream);
             return this.replyUnpacker.UnpackReply<TReply>(stream, this.requestPacker.CompressionMethod);
         }

@@ -30,8 +30,7 @@ namespace SoundFingerprinting.Alsavio.Review
                 return ReviewStatus.None;
             }
 
-            var withVideoScore = resultEntry.Video != null;
-            if (!withVideoScore)
+            if (resultEntry.Video == null)
             {
                 return ReviewStatus.ReviewRecommended;
             }

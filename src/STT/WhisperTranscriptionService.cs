@@ -42,8 +42,7 @@ namespace SoundFingerprinting.Alsavio.STT
                     return;
                 }
 
-                string txt = args.Data;
-                lines.Add(txt);
+                lines.Add(args.Data);
             };
 
             process.Start();

@@ -5,6 +5,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
     using System.Globalization;
     using System.Linq;
 
+    using global::FFmpeg.AutoGen.Abstractions;
     using Microsoft.Extensions.Logging;
 
     using SoundFingerprinting.Configuration.Frames;
@@ -185,7 +186,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Data
             consumers
                 .Select(consumer =>
                 {
-                    VideoConverter converter = new(outputVideoFormat, loggerFactory, 4);
+                    VideoConverter converter = new(outputVideoFormat, loggerFactory, ffmpeg.SWS_BICUBIC);
                     consumer.Consumed += (_, e) => converter.Consume(e.Frame);
 
                     return converter;

@@ -16,7 +16,6 @@ namespace SoundFingerprinting.Alsavio.Duplicates.Graphs
 
         protected BestPathSelector(ILoggerFactory loggerFactory)
         {
-            loggerFactory.CreateLogger<BestPathSelector<T>>();
             this.loggerFactory = loggerFactory;
         }
 

@@ -150,7 +150,6 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Station
                 .ThenBy(a => a.TrackId)
                 .Select(entry => resultFilter.Filter(entry, avHashes))
                 .Where(entry => entry != null)
-                .Select(entry => entry)
                 .ToList();
 
             var audioEntries = entries.Where(a => a.Audio != null).Select(a => a.Audio).ToList();

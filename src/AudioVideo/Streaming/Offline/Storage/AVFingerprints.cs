@@ -96,8 +96,8 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Offline.Storage
             var captureTime = avHashes.Video?.RelativeTo ?? (avHashes.Audio ?? throw new ArgumentException("Both audio and video relative to parameter is null", nameof(avHashes))).RelativeTo;
             var sourcePath = avHashes.Audio?.Origins.FirstOrDefault() ?? avHashes.Video?.Origins.FirstOrDefault() ?? string.Empty;
 
-            var audio = avHashes.Audio?.ToList() as IEnumerable<HashedFingerprint> ?? Enumerable.Empty<HashedFingerprint>();
-            var video = avHashes.Video?.ToList() as IEnumerable<HashedFingerprint> ?? Enumerable.Empty<HashedFingerprint>();
+            var audio = avHashes.Audio?.ToList() ?? Enumerable.Empty<HashedFingerprint>();
+            var video = avHashes.Video?.ToList() ?? Enumerable.Empty<HashedFingerprint>();
 
             var audioTrackLength = avHashes.Audio?.DurationInSeconds ?? default;
             var videoTrackLength = avHashes.Video?.DurationInSeconds ?? default;

@@ -69,9 +69,8 @@ public class StructuralSimilarityFilter : IResultEntryFilter
         var matchedFingerprints = entry.Coverage.BestPath.ToList();
         var sequenceNumbers = matchedFingerprints.Select(mw => mw.TrackSequenceNumber).ToList();
 
-        var readResult = originalPointsReader.ReadOriginalPoints(entry.Track.Id, MediaType.Video,
-            sequenceNumbers);
-        var originalPoints = readResult.ToList();
+        var originalPoints = originalPointsReader.ReadOriginalPoints(entry.Track.Id, MediaType.Video,
+            sequenceNumbers).ToList();
 
         if (!originalPoints.Any())
         {
@@ -116,8 +115,7 @@ public class StructuralSimilarityFilter : IResultEntryFilter
         byte[][] imageQuery = RowCols2Image(queryPoint.OriginalPoint, rows, cols);
         byte[][] image = RowCols2Image(originalPoint.Data, rows, cols);
 
-        SSIM diff = frameComparator.FindContours(imageQuery, image);
-        return diff.Contours;
+        return frameComparator.FindContours(imageQuery, image).Contours;
     }
 
     private static byte[][] RowCols2Image(byte[] image, int rows, int cols)

@@ -48,8 +48,7 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Offline.Storage.InMem
 
         public IEnumerator<AVHashes> GetEnumerator()
         {
-            var valuesList = storage.Values.OrderBy(v => v.RelativeTo);
-            return valuesList.GetEnumerator();
+            return storage.Values.OrderBy(v => v.RelativeTo).GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();

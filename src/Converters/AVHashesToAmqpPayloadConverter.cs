@@ -1,9 +1,6 @@
 using System.IO;
 using Microsoft.IO;
 using ProtoBuf;
-
-// ReSharper disable once CheckNamespace
-
 using Core = SoundFingerprinting.Data;
 using SoundFingerprinting.Alsavio.AudioVideo.BusClients.Internal;
 

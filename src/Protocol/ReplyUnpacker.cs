@@ -9,7 +9,6 @@ namespace SoundFingerprinting.Alsavio.Protocol
 
     using ProtoBuf;
 
-    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     internal class ReplyUnpacker : IReplyUnpacker
     {

@@ -22,7 +22,6 @@ namespace SoundFingerprinting.Alsavio.QueryMatches
     using AVQueryMatches = SoundFingerprinting.Alsavio.Api.AVQueryMatches;
     using Cursor = SoundFingerprinting.Alsavio.Api.Cursor;
     using Facet = SoundFingerprinting.Alsavio.Api.Facet;
-    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     public class TrackUpdateService : ITrackUpdateService
     {

@@ -53,7 +53,7 @@ namespace SoundFingerprinting.Alsavio.FFmpeg.Loader
                 "/usr/local/opt/ffmpeg@5/lib", // if you've installed ffmpeg with homebrew
                 "/usr/local/lib/", // if you've installed ffmpeg by hand
                 "/opt/homebrew/lib", // Apple M1, M2 chips installed by hand
-                "/opt/homebrew/opt/ffmpeg@5/lib", // Apple M1, M2 chips installed by by Homebrew
+                "/opt/homebrew/opt/ffmpeg@5/lib", // Apple M1, M2 chips installed by Homebrew
             };
     }
 

@@ -13,7 +13,6 @@ using SoundFingerprinting.Data;
 using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Config;
 using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results;
 using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
-using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Station;
 using SoundFingerprinting.Media;
 using SoundFingerprinting.Query;
 

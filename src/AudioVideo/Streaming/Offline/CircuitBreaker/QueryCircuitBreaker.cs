@@ -3,7 +3,6 @@ namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Offline.CircuitBreake
 using System;
 
 using Command;
-using Query;
 using SoundFingerprinting.Data;
 using SoundFingerprinting.Alsavio.AudioVideo.Query;
 using SoundFingerprinting.Query;

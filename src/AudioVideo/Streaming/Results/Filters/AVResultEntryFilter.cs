@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
 using SoundFingerprinting.Data;
-using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
 using SoundFingerprinting.Query;
 
 namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Extensions.Logging;
 
-using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
 using SoundFingerprinting.Query;
 
 namespace SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters

@@ -2,7 +2,6 @@ using System;
 using Microsoft.Extensions.Logging;
 
 using SoundFingerprinting.Configuration;
-using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
 using SoundFingerprinting.Alsavio.OriginalPoints;
 using SoundFingerprinting.Query;
 

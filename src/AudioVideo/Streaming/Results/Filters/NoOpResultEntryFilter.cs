@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SoundFingerprinting.Alsavio.AudioVideo.Streaming.Results.Filters;
 using SoundFingerprinting.Data;
 using SoundFingerprinting.Query;
 

@@ -487,7 +487,9 @@ namespace SoundFingerprinting.Alsavio
             SetVideoTrackLength(result, video.GetVideoTrackLength());
             SetVideoOriginalPointsCount(result, video.GetVideoOriginalPointsCount());
 
-            result.SetInsertDate(video.GetInsertDate() == DateTime.MinValue || (audio.GetInsertDate() != DateTime.MinValue && audio.GetInsertDate() < video.GetInsertDate()) ? audio.GetInsertDate() : video.GetInsertDate());
+            var audioInsertDate = audio.GetInsertDate();
+            var videoInsertDate = video.GetInsertDate();
+            result.SetInsertDate(videoInsertDate == DateTime.MinValue || (audioInsertDate != DateTime.MinValue && audioInsertDate < videoInsertDate) ? audioInsertDate : videoInsertDate);
             result.SetLastModifiedTime(audio.GetLastModifiedTime() > video.GetLastModifiedTime() ? audio.GetLastModifiedTime() : video.GetLastModifiedTime());
 
             foreach (var field in audio.GetMetaFieldsCopyExceptInternalKeysForApi().Concat(video.GetMetaFieldsCopyExceptInternalKeysForApi()))
@@ -608,8 +610,9 @@ namespace SoundFingerprinting.Alsavio
                 return new[] { value };
             }
             
+            var pattern = "^" + System.Text.RegularExpressions.Regex.Escape(key) + @"\.\d+$";
             return track.MetaFields
-                .Where(kv => System.Text.RegularExpressions.Regex.Match(kv.Key, "^" + System.Text.RegularExpressions.Regex.Escape(key) + @"\.\d+$").Success)
+                .Where(kv => System.Text.RegularExpressions.Regex.Match(kv.Key, pattern).Success)
                 .Select(a => a.Value);
         }
 

@@ -9,7 +9,6 @@ namespace SoundFingerprinting.Alsavio.Protocol
 
     using ProtoBuf;
 
-
     internal class ReplyUnpacker : IReplyUnpacker
     {
         private static readonly ArrayPool<byte> ReplyArrayPool = ArrayPool<byte>.Shared;
